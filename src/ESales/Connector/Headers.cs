@@ -1,0 +1,7 @@
+namespace Valnovo.ESales.Connector
+{
+    interface Headers
+    {
+        string Get(string headerName);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Valnovo.ESales.Connector
+{
+
+    enum HttpMethod
+    {
+        Get,
+        Post
+    }
+}
