@@ -15,8 +15,8 @@ namespace Valnovo.ESales.Connector
         /// <summary>
         /// Listeners are fields, so the lists stay readable after Parse has returned.
         /// </summary>
-        private readonly ListListener productAttributeListener = new ListListener(Path.Parse("response/function/attributes/product_attributes/attribute"));
-        private readonly ListListener adAttributeListener = new ListListener(Path.Parse("response/function/attributes/ad_attributes/attribute"));
+        private readonly ListListener productAttributeListener = new ListListener(Util.Xml.Path.Parse("response/function/attributes/product_attributes/attribute"));
+        private readonly ListListener adAttributeListener = new ListListener(Util.Xml.Path.Parse("response/function/attributes/ad_attributes/attribute"));
 
         public void Parse(Stream stream)
         {

@@ -55,7 +55,7 @@ namespace Valnovo.ESales.Connector
                                   arguments);
         }
 
-        public System.IO.Stream PostVeryLong(String path, IDictionary<string, string> arguments, src.main.csharp.Valnovo.Util.Http.IInputSource body, src.main.csharp.Valnovo.Util.Http.CompressionMode? mode)
+        public System.IO.Stream PostVeryLong(String path, IDictionary<string, string> arguments, src.main.csharp.Valnovo.Util.Http.IInputSource body, src.main.csharp.Valnovo.Util.Http.CompressionMode? mode = null)
         {
             return _balancer.Send(RequestBuilder.Create(HttpMethod.Post, path, RequestTimeout.PostVeryLong(Timeouts), SendExtraRequestHeader)
                                                 .Arguments(arguments)

@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using Valnovo.ESales.Connector.Time;
 using Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector.JsonParser;
+using static Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector.JsonParser;
 using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
 using Valnovo.Util.Xml;
 

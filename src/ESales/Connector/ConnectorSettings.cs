@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
 using Valnovo.Util.Java;
-using Timeouts = Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http.Timeouts;
+using Timeouts = Valnovo.ESales.Connector.Timeouts;
 
 namespace Valnovo.ESales.Connector {
     internal class ConnectorSettings {

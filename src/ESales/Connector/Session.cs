@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Valnovo.Util;
 using Valnovo.Util.Collection;
-using Valnovo.Util.Io;
 using Valnovo.Util.Java;
 using Valnovo.Util.String;
 using Valnovo.Util.Xml;

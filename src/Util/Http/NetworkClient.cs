@@ -347,7 +347,7 @@ namespace Valnovo.Util.Http
                 socketStream.Close();
                 throw new ProtocolException("Invalid HTTP status line: " + line);
             }
-            String status = m.Groups[1].Value;
+            string status = m.Groups[1].Value;
             // -1 means no Content-Length was seen. ResultStream then hands back the raw stream,
             // which is read until the peer closes it.
             int contentLength = -1;
@@ -357,7 +357,7 @@ namespace Valnovo.Util.Http
                     contentLength = SkipHeaders(resultReader);
                     return ResultStream(socketStream, contentLength);
                 case '3':
-                    String location = null;
+                    string location = null;
                     for (line = resultReader.ReadLine(); !string.IsNullOrEmpty(line); line = resultReader.ReadLine())
                     {
                         if (location == null)

@@ -6,7 +6,7 @@ namespace Valnovo.Util.String
     /// <summary>
     /// Turns names into identifiers of lowercase letters, digits, '_' and single '-'.
     /// </summary>
-    public class Slugifier
+    public static class Slugifier
 	{
         private static readonly Regex DashSpecialRegex = new Regex(@"[^_a-z0-9]");
         private static readonly Regex DashesRegex = new Regex(@"-+");
@@ -16,7 +16,7 @@ namespace Valnovo.Util.String
         /// Example: " Café Öl!" gives "cafe-ol"; "1st" gives "_1st" because identifiers must not
         /// start with a digit. Null stays null.
         /// </summary>
-        internal static string Slugify(string name)
+        public static string Slugify(this string name)
         {
             if (name == null)
             {

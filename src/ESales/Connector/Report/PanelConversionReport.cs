@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Valnovo.ESales.Connector.Percolation;
 using Valnovo.ESales.Connector.Time;
 using Valnovo.Util.Collection;
 using Valnovo.Util.Xml;
