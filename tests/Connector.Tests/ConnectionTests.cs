@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HttpMethod = Valnovo.ESales.Connector.HttpMethod;
+using Stubs;
+using Valnovo.ESales.Connector;
+using Valnovo.Util.Http;
+using Xunit;
+
+namespace Connector.Tests
+{
+    /// <summary>J1, J2: connecting to on-premise and cloud clusters.</summary>
+    public class ConnectionTests
+    {
+        [Fact]
+        public void OnPremConnectorQueriesTheServersOfTheClusterItFetched()
+        {
+            using (var cluster = ClusterStandIn.Start())
+            {
+                var connector = StandIn.Connect(cluster);
+                connector.ImportProducts(StandIn.Text(StandIn.Products), "test");
+                var content = connector.Session("s1", null, null).Panel("/list").RetrieveContent();
+                Assert.Equal(3, content.ResultAsProducts().List.Count);
+                Assert.Same(connector, OnPremConnector.Get("localhost:" + cluster.HttpPort));
+            }
+        }
+
+        [Fact]
+        public void ServerListAndFailoverFollowTheClusterString()
+        {
+            using (var entry = ClusterStandIn.Start())
+            using (var node = ClusterStandIn.Start())
+            {
+                StandIn.Post(entry, "/esales/cluster/define_cluster?cluster=localhost:" + StandIn.ClosedPort() + ";localhost:" + node.HttpPort);
+                var connector = StandIn.Connect(entry);
+                for (int i = 0; i < 3; i++)
+                {
+                    connector.Session("session" + i, null, null).NotifyClick("T1");
+                }
+                Assert.Contains("events: 3", StandIn.Get(node, "/esales/cluster/status"));
+                Assert.Contains("events: 0", StandIn.Get(entry, "/esales/cluster/status"));
+            }
+        }
+
+        [Fact]
+        public void OneConnectorPerUrlAndAsyncFlag()
+        {
+            string url = "localhost:" + StandIn.ClosedPort();
+            Assert.Null(OnPremConnector.Get(url));
+            var connector = OnPremConnector.GetOrCreate(url);
+            Assert.Same(connector, OnPremConnector.GetOrCreate(url));
+            Assert.NotSame(connector, OnPremConnector.GetOrCreate(url, false));
+            Assert.Null(OnPremConnector.Get(url + ";localhost:1"));
+        }
+
+        [Fact]
+        public void ClusterUriReadsServersUserPathAndSettings()
+        {
+            var uri = ClusterUri.Parse("esales://user:p%40ss@a:1;b/path?connection_timeout=7&compression_mode=gzip&maximum_attempts=2&security=x",
+                ConnectorSettings.DefaultsForCloud(false));
+            Assert.Equal("user", uri.User);
+            Assert.Equal("p@ss", uri.Password);
+            Assert.Equal(new[] { new ClusterUri.Server("a", 1), new ClusterUri.Server("b", null) }, uri.Servers);
+            Assert.Equal(7, uri.Timeouts.Connection);
+            Assert.Equal(3000, uri.Timeouts.GetShort);
+            Assert.Equal(2, uri.ConnectorSettings.MaximumAttempts);
+            Assert.Equal(Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http.CompressionMode.Gzip, uri.CompressionMode);
+
+            var userOnly = ClusterUri.Parse("user:secret", ConnectorSettings.DefaultsForCloud(false));
+            Assert.Equal("secret", userOnly.Password);
+            Assert.Empty(userOnly.Servers);
+        }
+
+        [Theory]
+        [InlineData("http://a:1")]
+        [InlineData("a:1?unknown=1")]
+        [InlineData("a:1?query_timeout=soon")]
+        [InlineData("a:1?compression_mode=zip")]
+        [InlineData("a:1?maximum_attempts=1&maximum_attempts=2")]
+        [InlineData("a:1;b:x")]
+        public void ClusterUriRefusesBadUrls(string url)
+        {
+            Assert.Throws<UriFormatException>(() => ClusterUri.Parse(url, ConnectorSettings.DefaultsForOnPrem(false)));
+        }
+
+        [Fact]
+        public void SettingsOverrideHeaderIsAppliedLeniently()
+        {
+            var configuration = new RawClusterConfiguration("a:1;b", "maximum_attempts=1&query_timeout=x&unknown=y&block_timeout=9").Parse(35810);
+            Assert.Equal(new[] { new ClusterUri.Server("a", 1), new ClusterUri.Server("b", 35810) }, configuration.Servers);
+            var settings = ConnectorSettings.DefaultsForOnPrem(false).UpdateLenient(configuration.SettingsParameters);
+            Assert.Equal(1, settings.MaximumAttempts);
+            Assert.Equal(3000, settings.Timeouts.GetShort);
+            Assert.Equal(9, settings.Timeouts.Block);
+        }
+
+        [Fact]
+        public void OnPremUrlMayNotCarryUserInfo()
+        {
+            Assert.Throws<UriFormatException>(() => OnPremConnector.GetOrCreate("user:secret@localhost:" + StandIn.ClosedPort()));
+        }
+
+        class FakeClient : IHttpClient
+        {
+            public string Answer;
+            public int Calls;
+
+            public Response Send(Request request)
+            {
+                Calls++;
+                if (Answer.StartsWith("5")) throw new BadServerException(Answer, null);
+                if (Answer.StartsWith("4")) throw new BadRequestException(Answer, null);
+                return new Response(StandIn.Text(Answer));
+            }
+
+            public string GetHost() { return "host" + Answer; }
+            public int GetPort() { return 1; }
+        }
+
+        class InOrder : ILoadBalancerPermutator
+        {
+            public IEnumerable<BlockableClient> Permutation(IEnumerable<BlockableClient> source, int seed) { return source; }
+        }
+
+        [Fact]
+        public void A503BlocksTheServerForLaterRequests()
+        {
+            var failing = new FakeClient { Answer = "503 Service Unavailable" };
+            var working = new FakeClient { Answer = "ok" };
+            var balancer = new LoadBalancer(new InOrder(), ConnectorSettings.DefaultsForOnPrem(false), failing, working);
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal("ok", new StreamReader(balancer.Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1, 1)), null)).ReadToEnd());
+            }
+            Assert.Equal(1, failing.Calls);
+        }
+
+        [Fact]
+        public void BadRequestIsNotRetriedAndAllFailuresMakeTheClusterUnavailable()
+        {
+            var refusing = new FakeClient { Answer = "400 Bad Request" };
+            var balancer = new LoadBalancer(new InOrder(), ConnectorSettings.DefaultsForOnPrem(false), refusing, new FakeClient { Answer = "ok" });
+            Assert.Throws<BadRequestException>(() => balancer.Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1, 1)), null));
+            Assert.Equal(1, refusing.Calls);
+
+            // Another server error does not block, so every attempt goes to the same first server.
+            var failing = new FakeClient { Answer = "500 Internal Server Error" };
+            var down = new LoadBalancer(new InOrder(), ConnectorSettings.DefaultsForOnPrem(false), failing, new FakeClient { Answer = "ok" });
+            var e = Assert.Throws<ClusterUnavailableException>(() => down.Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1, 1)), null));
+            Assert.IsType<BadServerException>(e.InnerException);
+            Assert.Equal(5, failing.Calls);
+        }
+
+        [Fact]
+        public void CloudConnectorSendsBasicCredentialsOverHttpsAndGzipsImports()
+        {
+            using (var cluster = ClusterStandIn.Start())
+            {
+                var connector = CloudConnector.GetOrCreate("user:secret@localhost:" + cluster.HttpsPort + "?ignore_certificates=true");
+                connector.ImportProducts(StandIn.Text(StandIn.Products), "cloud");
+                Assert.Equal(StandIn.Products, new StreamReader(connector.ExportProducts()).ReadToEnd());
+                var content = connector.Session("s1", "c1", "SE").Panel("/list").RetrieveContent(new Dictionary<string, string> { { "window_last", "1" } });
+                Assert.Equal("p1", content.ResultAsProducts().List.Single().Attributes["product_key"]);
+                Assert.Contains("POST /esales/cluster/import", connector.ServerLog(0, "requests.log"));
+            }
+        }
+
+        [Theory]
+        [InlineData("localhost:1")]
+        [InlineData("user@localhost:1")]
+        public void CloudConnectorNeedsUserAndPassword(string url)
+        {
+            Assert.Throws<UriFormatException>(() => CloudConnector.GetOrCreate(url));
+        }
+    }
+}
