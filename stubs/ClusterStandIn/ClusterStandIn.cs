@@ -83,7 +83,8 @@ namespace Stubs
             // Warms up, so that the library's first request, read with a 50 ms timeout, is answered in time.
             using (var warmUp = new System.Net.Http.HttpClient())
             {
-                warmUp.GetAsync("http://127.0.0.1:" + HttpPort + "/healthcheck").Wait();
+                warmUp.GetStringAsync("http://127.0.0.1:" + HttpPort + "/healthcheck").Wait();
+                warmUp.GetStringAsync("http://127.0.0.1:" + HttpPort + "/esales/cluster").Wait();
             }
         }
 
@@ -278,7 +279,7 @@ namespace Stubs
 
         static XElement Attributes(IDictionary<string, string> attributes)
         {
-            return new XElement("attributes", attributes.Select(a => new XElement(a.Key, a.Value)));
+            return attributes.Count == 0 ? null : new XElement("attributes", attributes.Select(a => new XElement(a.Key, a.Value)));
         }
 
         /// <summary>Reads the body as SubpanelEncoder writes it: the page name, the number of subpanels, each subpanel, then the page attributes.</summary>
