@@ -224,7 +224,7 @@ public class OnPremConnector : Connector {
             map.SafeAdd(entry.Key, entry.Value);
         }
         map.SafeAdd("role", role);
-        map.SafeAdd("panels", panel);
+        map.SafeAdd("panels", panelXml);
         // The panel name is appended to the path and also sent as the panels argument.
         return _onpremCluster.GetSlowAsString("/esales/test/panels" + panel, map);
     }
