@@ -84,7 +84,7 @@ namespace Valnovo.ESales.Connector.Time {
             if (week == 1 && dt.Month == Month.December.Number) {
                 year += 1;
             }
-            else if (week == 52 && dt.Month == Month.January.Number) {
+            else if (week >= 52 && dt.Month == Month.January.Number) {
                 year -= 1;
             }
             DayOfWeek day = dt.DayOfWeek;
