@@ -255,7 +255,7 @@ namespace Stubs
             {
                 Kind = kind,
                 SessionKey = query.GetValueOrDefault("session_key"),
-                Time = DateTime.Now,
+                Time = DateTime.UtcNow,
                 Args = query,
                 Customer = request.Headers["eSales-customer_key"].FirstOrDefault(),
                 Market = request.Headers["eSales-market"].FirstOrDefault()

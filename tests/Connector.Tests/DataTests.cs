@@ -138,22 +138,10 @@ namespace Connector.Tests
             Assert.Equal(EventDataJobResult.Status.RUNNING, EventDataJobResult.Parse("{\"jid\":\"j\",\"status\":\"running\"}").GetStatus());
             Assert.Equal(EventDataJobResult.Status.UNKOWN, EventDataJobResult.Parse("{\"jid\":\"j\",\"status\":\"paused\"}").GetStatus());
 
-            var connector = OnPremConnector.GetOrCreate("malformed-json:1", (host, port) => new JsonClient());
+            var connector = OnPremConnector.GetOrCreate("malformed-json:1", (host, port) => new StandIn.AnsweringClient("malformed-json:1", "{\"jid\":\"j\"}"));
             Assert.Throws<IOException>(() => connector.CheckCustomerDataJobStatus("j"));
             Assert.Throws<IOException>(() => connector.CreateRemoveCustomerDataJob("c"));
             Assert.Throws<IOException>(() => connector.CreateExportCustomerDataJob("c"));
-        }
-
-        /// <summary>Answers the cluster list, then JSON without a status.</summary>
-        class JsonClient : IHttpClient
-        {
-            public Response Send(Request request)
-            {
-                return new Response(StandIn.Text(request.Path == "/esales/cluster" ? "malformed-json:1" : "{\"jid\":\"j\"}"));
-            }
-
-            public string GetHost() { return "malformed-json"; }
-            public int GetPort() { return 1; }
         }
 
         [Fact]

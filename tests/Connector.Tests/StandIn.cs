@@ -33,6 +33,27 @@ namespace Connector.Tests
             }
         }
 
+        /// <summary>A cluster of one server that gives its own address as the cluster and one answer to every other request.</summary>
+        public class AnsweringClient : IHttpClient
+        {
+            readonly string _cluster;
+            readonly string _answer;
+
+            public AnsweringClient(string cluster, string answer)
+            {
+                _cluster = cluster;
+                _answer = answer;
+            }
+
+            public Response Send(Request request)
+            {
+                return new Response(Text(request.Path == "/esales/cluster" ? _cluster : _answer));
+            }
+
+            public string GetHost() { return _cluster; }
+            public int GetPort() { return 1; }
+        }
+
         /// <summary>A port nothing listens on.</summary>
         public static int ClosedPort()
         {

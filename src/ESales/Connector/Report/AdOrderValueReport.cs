@@ -55,7 +55,7 @@ namespace Valnovo.ESales.Connector.Report
                 foreach (XmlTree slot in timeline.Children)
                 {
                     if (!slot.Name.Equals("slot")) throw new Valnovo.Util.Xml.FormatException("Unknown element in XML: " + slot.Name);
-                    string name = slot.Attributes["name"];
+                    string name = slot.Attributes.GetValueOrDefault("name");
                     // A slot with no "name" attribute gets an empty name. This keeps it
                     // distinguishable from slots that only carry a start time.
                     if (name == null) name = "";

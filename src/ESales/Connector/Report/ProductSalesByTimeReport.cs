@@ -64,7 +64,7 @@ namespace Valnovo.ESales.Connector.Report
         private static void AddToTimelines(Timeline<double> discount, Timeline<int> purchasedUnits, Timeline<int> abandonedUnits, Timeline<double> revenue, Timeline<double> margin, Valnovo.Util.Xml.XmlTree slot, System.DateTime start, System.DateTime end)
         {
             string name;
-            name = slot.Attributes["name"];
+            slot.Attributes.TryGetValue("name", out name);
             // A missing name attribute becomes the empty string, so the export can fall back to
             // the start time.
             if (name == null)
