@@ -84,15 +84,33 @@ namespace Connector.Tests
             Assert.Throws<UriFormatException>(() => ClusterUri.Parse(url, ConnectorSettings.DefaultsForOnPrem(false)));
         }
 
+        /// <summary>Answers the cluster list with a settings override header, and 500 to everything else.</summary>
+        class OverridingClient : IHttpClient
+        {
+            public int Calls;
+
+            public Response Send(Request request)
+            {
+                if (request.Path == "/esales/cluster")
+                {
+                    var headers = new System.Net.WebHeaderCollection { { "eSales-Connector-Settings-Override", "maximum_attempts=2&query_timeout=soon&unknown=y" } };
+                    return new Response(StandIn.Text("override:1"), new HttpWebResponseHeaders(headers));
+                }
+                Calls++;
+                throw new BadServerException("500 Internal Server Error", null);
+            }
+
+            public string GetHost() { return "override"; }
+            public int GetPort() { return 1; }
+        }
+
         [Fact]
         public void SettingsOverrideHeaderIsAppliedLeniently()
         {
-            var configuration = new RawClusterConfiguration("a:1;b", "maximum_attempts=1&query_timeout=x&unknown=y&block_timeout=9").Parse(35810);
-            Assert.Equal(new[] { new ClusterUri.Server("a", 1), new ClusterUri.Server("b", 35810) }, configuration.Servers);
-            var settings = ConnectorSettings.DefaultsForOnPrem(false).UpdateLenient(configuration.SettingsParameters);
-            Assert.Equal(1, settings.MaximumAttempts);
-            Assert.Equal(3000, settings.Timeouts.GetShort);
-            Assert.Equal(9, settings.Timeouts.Block);
+            var client = new OverridingClient();
+            var connector = OnPremConnector.GetOrCreate("override:1", (host, port) => client);
+            Assert.Throws<ClusterUnavailableException>(() => connector.Status());
+            Assert.Equal(2, client.Calls);
         }
 
         [Fact]
