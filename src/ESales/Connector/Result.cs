@@ -120,6 +120,26 @@ namespace Valnovo.ESales.Connector
             return text.ToString();
         }
 
+        /// <summary>
+        /// Hands each child element of the element the reader is on to readChild, which stops on
+        /// the child's end tag; stops on the element's own end tag.
+        /// </summary>
+        static void ReadChildren(XmlReader reader, System.Action<XmlReader> readChild)
+        {
+            if (reader.IsEmptyElement)
+            {
+                return;
+            }
+            int depth = reader.Depth;
+            while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
+            {
+                if (reader.NodeType == XmlNodeType.Element)
+                {
+                    readChild(reader);
+                }
+            }
+        }
+
         static int ReadCount(XmlReader reader)
         {
             string count = reader.GetAttribute("count");
@@ -129,6 +149,14 @@ namespace Valnovo.ESales.Connector
         sealed class NullFormat : Result
         {
             public override ResultType Type { get { return ResultType.Null; } }
+        }
+
+        /// <summary>A result that is a list of items.</summary>
+        public abstract class ListResult<T> : Result
+        {
+            private readonly IList<T> _list = new List<T>();
+
+            public IList<T> List { get { return _list; } }
         }
 
         /// <summary>A product or an ad: its ticket and its attributes, one element each.</summary>
@@ -146,19 +174,11 @@ namespace Valnovo.ESales.Connector
             internal static T Parse<T>(XmlReader reader, T item) where T : Item
             {
                 item.Ticket = reader.GetAttribute("ticket");
-                if (reader.IsEmptyElement)
+                ReadChildren(reader, attribute =>
                 {
-                    return item;
-                }
-                int depth = reader.Depth;
-                while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
-                {
-                    if (reader.NodeType == XmlNodeType.Element)
-                    {
-                        string name = reader.Name;
-                        item._attributes[name] = ReadText(reader);
-                    }
-                }
+                    string name = attribute.Name;
+                    item._attributes[name] = ReadText(attribute);
+                });
                 return item;
             }
         }
@@ -171,13 +191,9 @@ namespace Valnovo.ESales.Connector
         {
         }
 
-        public sealed class Products : Result
+        public sealed class Products : ListResult<Product>
         {
-            private readonly IList<Product> _list = new List<Product>();
-
             public override ResultType Type { get { return ResultType.Products; } }
-
-            public IList<Product> List { get { return _list; } }
 
             /// <summary>Reads one product element and stops on its end tag.</summary>
             public static Product ParseProduct(XmlReader reader)
@@ -187,21 +203,17 @@ namespace Valnovo.ESales.Connector
 
             internal override void ParseItem(XmlReader reader)
             {
-                _list.Add(ParseProduct(reader));
+                List.Add(ParseProduct(reader));
             }
         }
 
-        public sealed class Ads : Result
+        public sealed class Ads : ListResult<Ad>
         {
-            private readonly IList<Ad> _list = new List<Ad>();
-
             public override ResultType Type { get { return ResultType.Ads; } }
-
-            public IList<Ad> List { get { return _list; } }
 
             internal override void ParseItem(XmlReader reader)
             {
-                _list.Add(Item.Parse(reader, new Ad()));
+                List.Add(Item.Parse(reader, new Ad()));
             }
         }
 
@@ -224,16 +236,12 @@ namespace Valnovo.ESales.Connector
         }
 
         /// <summary>Completions, corrections and phrases: a list of phrases.</summary>
-        public abstract class PhraseList : Result
+        public abstract class PhraseList : ListResult<Phrase>
         {
-            private readonly IList<Phrase> _list = new List<Phrase>();
-
-            public IList<Phrase> List { get { return _list; } }
-
             internal override void ParseItem(XmlReader reader)
             {
                 string ticket = reader.GetAttribute("ticket");
-                _list.Add(new Phrase { Ticket = ticket, Text = ReadText(reader) });
+                List.Add(new Phrase { Ticket = ticket, Text = ReadText(reader) });
             }
         }
 
@@ -268,17 +276,13 @@ namespace Valnovo.ESales.Connector
             }
         }
 
-        public sealed class Values : Result
+        public sealed class Values : ListResult<AttributeValue>
         {
-            private readonly IList<AttributeValue> _list = new List<AttributeValue>();
-
             public override ResultType Type { get { return ResultType.Values; } }
-
-            public IList<AttributeValue> List { get { return _list; } }
 
             internal override void ParseItem(XmlReader reader)
             {
-                _list.Add(AttributeValue.Parse(reader));
+                List.Add(AttributeValue.Parse(reader));
             }
         }
 
@@ -291,30 +295,15 @@ namespace Valnovo.ESales.Connector
             public IList<AttributeValue> Values { get { return _values; } }
         }
 
-        public sealed class FacetList : Result
+        public sealed class FacetList : ListResult<Facet>
         {
-            private readonly IList<Facet> _list = new List<Facet>();
-
             public override ResultType Type { get { return ResultType.FacetList; } }
-
-            public IList<Facet> List { get { return _list; } }
 
             internal override void ParseItem(XmlReader reader)
             {
                 var facet = new Facet { Attribute = reader.GetAttribute("attribute") };
-                _list.Add(facet);
-                if (reader.IsEmptyElement)
-                {
-                    return;
-                }
-                int depth = reader.Depth;
-                while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
-                {
-                    if (reader.NodeType == XmlNodeType.Element)
-                    {
-                        facet.Values.Add(AttributeValue.Parse(reader));
-                    }
-                }
+                List.Add(facet);
+                ReadChildren(reader, value => facet.Values.Add(AttributeValue.Parse(value)));
             }
         }
 
@@ -353,17 +342,13 @@ namespace Valnovo.ESales.Connector
             }
         }
 
-        public sealed class CategoryList : Result
+        public sealed class CategoryList : ListResult<CategoryData>
         {
-            private readonly IList<CategoryData> _list = new List<CategoryData>();
-
             public override ResultType Type { get { return ResultType.CategoryList; } }
-
-            public IList<CategoryData> List { get { return _list; } }
 
             internal override void ParseItem(XmlReader reader)
             {
-                _list.Add(CategoryData.Parse(reader));
+                List.Add(CategoryData.Parse(reader));
                 ReadText(reader);
             }
         }
@@ -388,18 +373,7 @@ namespace Valnovo.ESales.Connector
             {
                 var child = new CategoryNode(CategoryData.Parse(reader));
                 _children.Add(child);
-                if (reader.IsEmptyElement)
-                {
-                    return;
-                }
-                int depth = reader.Depth;
-                while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
-                {
-                    if (reader.NodeType == XmlNodeType.Element)
-                    {
-                        child.ParseItem(reader);
-                    }
-                }
+                ReadChildren(reader, child.ParseItem);
             }
         }
     }
