@@ -7,7 +7,7 @@ namespace Valnovo.Util.Http
     /// Passes reads through to the inner stream and tells whether any byte has been read, so that
     /// a stream that can't seek is known to be resendable only while nothing was consumed.
     /// </summary>
-    public class CountingStream : Stream
+    internal class CountingStream : Stream
     {
         private readonly Stream _input;
 
