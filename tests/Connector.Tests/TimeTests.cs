@@ -38,6 +38,8 @@ namespace Connector.Tests
         [InlineData("2014-W09-1/3", "2014-02-24T00:00:00Z", "2014-02-26T00:00:00Z")]
         [InlineData("2014-060/061", "2014-03-01T00:00:00Z", "2014-03-02T00:00:00Z")]
         [InlineData("2014-03-01T10:00Z/T12:00Z", "2014-03-01T10:00:00Z", "2014-03-01T12:00:00Z")]
+        [InlineData("2007-04-06T10:45:30/T50", "2007-04-06T10:45:30Z", "2007-04-06T10:45:50Z")]
+        [InlineData("2007066/P1D", "2007-03-07T00:00:00Z", "2007-03-08T00:00:00Z")]
         public void IntervalForms(string text, string start, string end)
         {
             var interval = TimeInterval.Parse(text);
@@ -62,6 +64,8 @@ namespace Connector.Tests
         [InlineData("2016-01-03", "2015-W53-7")]
         [InlineData("2015-12-31", "2015-W53-4")]
         [InlineData("2021-01-04", "2021-W01-1")]
+        [InlineData("2024-12-30", "2025-W01-1")]
+        [InlineData("2024-12-31", "2025-W01-2")]
         public void WeekYearEdges(string date, string weekDate)
         {
             var point = TimePoint.Parse(date, Utc);
@@ -78,6 +82,7 @@ namespace Connector.Tests
         [InlineData("2014-03-01/P5T")]
         [InlineData("2014-03-01/xx")]
         [InlineData("2014-03-01T25:00/P1D")]
+        [InlineData("x2020-05/P1M")]
         public void InvalidTextIsRefused(string text)
         {
             Assert.ThrowsAny<Exception>(() => TimeInterval.Parse(text));
@@ -95,6 +100,39 @@ namespace Connector.Tests
             Assert.Equal(new DateTime(2014, 3, 31), Duration.Parse("P1M").Forward(new DateTime(2014, 2, 28)).AddDays(31 - 28));
             Assert.Equal(new DateTime(2014, 1, 31), Duration.Parse("P1M").Back(new DateTime(2014, 2, 28)).AddDays(3));
             Assert.Equal("P1DT2H3M4S", Duration.FromTimeSpan(new TimeSpan(1, 2, 3, 4)).ToString());
+        }
+
+        [Fact]
+        public void WeeksCountInDurations()
+        {
+            Assert.NotEqual(Duration.Parse("P0D"), Duration.Parse("P1W"));
+            Assert.NotEqual(Duration.Parse("P2W"), Duration.Parse("P1W"));
+            Assert.Same(Unit.Week, Unit.ForSymbol("W"));
+        }
+
+        [Fact]
+        public void OrdinalDatesApplyTheOffsetOnce()
+        {
+            var plusOne = TimeZoneInfo.CreateCustomTimeZone("UTC+01", TimeSpan.FromHours(1), "UTC+01", "UTC+01");
+            Assert.Equal("2007-03-07T11:00:00Z", TimePoint.Parse("2007-066T12:00", plusOne).ToString());
+            Assert.Equal("2007-03-07T11:00:00Z", TimePoint.Parse("2007-03-07T12:00", plusOne).ToString());
+            Assert.Equal("2007-03-07T10:00:00Z", TimePoint.Parse("2007-066T12:00+02:00", plusOne).ToString());
+        }
+
+        [Fact]
+        public void CeilKeepsATimeOnABoundary()
+        {
+            Assert.Equal(new DateTime(2014, 3, 5), Unit.Day.Ceil(new DateTime(2014, 3, 5)));
+            Assert.Equal(new DateTime(2014, 3, 6), Unit.Day.Ceil(new DateTime(2014, 3, 5, 0, 1, 0)));
+        }
+
+        [Fact]
+        public void ZoneOffsetsFollowDaylightSavingAtTheWallTime()
+        {
+            var stockholm = TimeZoneInfo.FindSystemTimeZoneById("Europe/Stockholm");
+            Assert.Equal("2024-03-31T00:30:00Z", TimePoint.Parse("2024-03-31T01:30", stockholm).ToString());
+            Assert.Equal("2024-03-31T00:30:00Z", TimePoint.Parse("2024-W13-7T01:30", stockholm).ToString());
+            Assert.Equal("2024-03-31T01:30:00Z", TimePoint.Parse("2024-03-31T03:30", stockholm).ToString());
         }
 
         [Fact]

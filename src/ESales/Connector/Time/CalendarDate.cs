@@ -18,13 +18,12 @@ namespace Valnovo.ESales.Connector.Time
         static readonly string SEP_PTN = "(-?)";
 
         /// <summary>
-        /// Patterns end with $ but have no ^, so a match may start anywhere; e.g. "x2020-05" still
-        /// parses as 2020-05.
+        /// Patterns are anchored at both ends, so "x2020-05" is refused.
         /// </summary>
-        private static readonly Regex ABSOLUTE_PATTERN = new Regex(YEAR_PTN + "(" + SEP_PTN + MONTH_PTN + "(" + SEP_PTN + DAY_PTN + ")?)?$");
-        private static readonly Regex RELATIVE_DAY_PATTERN = new Regex("((" + YEAR_PTN + SEP_PTN + ")?" + MONTH_PTN + SEP_PTN + ")?" + DAY_PTN + "$");
-        private static readonly Regex RELATIVE_MONTH_PATTERN = new Regex("(" + YEAR_PTN + SEP_PTN + ")?" + MONTH_PTN + "$");
-        private static readonly Regex RELATIVE_YEAR_PATTERN = new Regex(YEAR_PTN + "$");
+        private static readonly Regex ABSOLUTE_PATTERN = new Regex("^" + YEAR_PTN + "(" + SEP_PTN + MONTH_PTN + "(" + SEP_PTN + DAY_PTN + ")?)?$");
+        private static readonly Regex RELATIVE_DAY_PATTERN = new Regex("^((" + YEAR_PTN + SEP_PTN + ")?" + MONTH_PTN + SEP_PTN + ")?" + DAY_PTN + "$");
+        private static readonly Regex RELATIVE_MONTH_PATTERN = new Regex("^(" + YEAR_PTN + SEP_PTN + ")?" + MONTH_PTN + "$");
+        private static readonly Regex RELATIVE_YEAR_PATTERN = new Regex("^" + YEAR_PTN + "$");
 
 
 
@@ -218,16 +217,16 @@ namespace Valnovo.ESales.Connector.Time
             int minute = t.Minute ?? 0;
             int second = t.Second ?? 0;
 
-            // The fields are first read as UTC and then shifted by the offset, which gives the UTC
-            // instant of that local time.
-            var instant = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
+            // The fields are first read as the local wall time and then shifted by the offset,
+            // which gives the UTC instant of that local time.
+            var instant = new DateTime(year, month, day, hour, minute, second);
 
             // An explicit offset on the time wins over the zone; the zone offset is looked up at
-            // the naive instant, which may be off by an hour near a daylight saving change.
+            // the local wall time, so it follows daylight saving.
             double offset = t.Offset ?? tz.GetUtcOffset(instant).TotalMinutes;
 
             // Example: 12:00 at offset +120 minutes becomes 10:00 UTC.
-            instant = instant.AddMinutes((-1) * offset);
+            instant = DateTime.SpecifyKind(instant.AddMinutes((-1) * offset), DateTimeKind.Utc);
 
             return TimePoint.FromDateTime(instant);
         }

@@ -24,16 +24,16 @@ namespace Valnovo.ESales.Connector.Time {
         private static readonly string SEP_PTN = "(-?)";
         /// <summary>
         /// Year with an optional day: groups 1 (year), 3 (separator) and 4 (day), e.g. "2007-066"
-        /// or "2007066". The '$' anchors only the end, so trailing text is rejected but leading
-        /// text is not.
+        /// or "2007066". The pattern is anchored at both ends, so leading or trailing text is
+        /// rejected.
         /// </summary>
-        private static readonly Regex ABSOLUTE_PATTERN = new Regex(YEAR_PTN + "(" + SEP_PTN + DAY_PTN + ")?$");
+        private static readonly Regex ABSOLUTE_PATTERN = new Regex("^" + YEAR_PTN + "(" + SEP_PTN + DAY_PTN + ")?$");
         /// <summary>
         /// Day with an optional year prefix: groups 2 (year) and 4 (day), so "066" keeps the start
         /// year.
         /// </summary>
-        private static readonly Regex RELATIVE_DAY_PATTERN = new Regex("(" + YEAR_PTN + SEP_PTN + ")?" + DAY_PTN + "$");
-        private static readonly Regex RELATIVE_YEAR_PATTERN = new Regex(YEAR_PTN + "$");
+        private static readonly Regex RELATIVE_DAY_PATTERN = new Regex("^(" + YEAR_PTN + SEP_PTN + ")?" + DAY_PTN + "$");
+        private static readonly Regex RELATIVE_YEAR_PATTERN = new Regex("^" + YEAR_PTN + "$");
         private readonly int _year;
         private readonly int? _dayOfYear; // 1-366
 
@@ -139,13 +139,12 @@ namespace Valnovo.ESales.Connector.Time {
             // Missing minutes or seconds count as zero.
             int minute = t.Minute.HasValue ? t.Minute.Value : 0;
             int second = t.Second.HasValue ? t.Second.Value : 0;
-            // The local wall time is first turned into UTC using the zone.
-            DateTime dateTime = TimeZoneInfo.ConvertTimeToUtc(new DateTime(year, month, day, hour, minute, second), tz);
-            // The explicit offset from the time wins; otherwise the zone's offset is used, in
-            // minutes.
+            // The local wall time is turned into UTC by subtracting the offset once.
+            DateTime dateTime = new DateTime(year, month, day, hour, minute, second);
+            // The explicit offset from the time wins; otherwise the zone's offset at that wall
+            // time is used, in minutes.
             double offset = t.Offset.HasValue ? t.Offset.Value : tz.GetUtcOffset(dateTime).TotalMinutes;
-            // The offset is subtracted once more after the zone conversion.
-            dateTime = dateTime.AddMinutes(-offset);
+            dateTime = DateTime.SpecifyKind(dateTime.AddMinutes(-offset), DateTimeKind.Utc);
             return TimePoint.FromDateTime(dateTime);
         }
     }

@@ -33,7 +33,7 @@ namespace Valnovo.ESales.Connector.Time {
         /// <summary>
         /// Groups: 3 hour, 5 minute, 7 second, 8 offset; hour and minute are optional prefixes.
         /// </summary>
-        private static readonly Regex RELATIVE_SECOND_PATTERN = new Regex("((" + HOUR_PTN + SEP_PTN + ")?" + MINUTE_PTN + SEP_PTN + ")" + SECOND_PTN + OFFSET_PTN + "?");
+        private static readonly Regex RELATIVE_SECOND_PATTERN = new Regex("((" + HOUR_PTN + SEP_PTN + ")?" + MINUTE_PTN + SEP_PTN + ")?" + SECOND_PTN + OFFSET_PTN + "?");
         /// <summary>
         /// Groups: 2 hour, 4 minute, 5 offset.
         /// </summary>

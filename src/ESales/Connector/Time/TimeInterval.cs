@@ -211,9 +211,9 @@ namespace Valnovo.ESales.Connector.Time {
         public Duration Duration(TimeZoneInfo tz) {
             if (_duration == null) {
                 // A stored duration is returned as given, e.g. P1M stays one month; otherwise it
-                // is measured between the converted limits.
-                DateTime start = Start(tz).ToDateTime();
-                return Valnovo.ESales.Connector.Time.Duration.FromTimeSpan(End(tz).ToDateTime().Subtract(start));
+                // is measured in UTC between the converted limits.
+                DateTime start = Start(tz).ToDateTime().ToUniversalTime();
+                return Valnovo.ESales.Connector.Time.Duration.FromTimeSpan(End(tz).ToDateTime().ToUniversalTime().Subtract(start));
             }
             return _duration;
         }
@@ -264,8 +264,8 @@ namespace Valnovo.ESales.Connector.Time {
         /// <param name="tz">The current time zone.</param>
         /// <returns>The duration as a .NET TimeSpan.</returns>
         public TimeSpan ToTimeSpan(TimeZoneInfo tz) {
-            var start = Start(tz).ToDateTime();
-            return End(tz).ToDateTime().Subtract(start);
+            var start = Start(tz).ToDateTime().ToUniversalTime();
+            return End(tz).ToDateTime().ToUniversalTime().Subtract(start);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Valnovo.ESales.Connector.Time {
         /// <see cref="WeekDate"/>
         public WeekDate WeekDate(TimeZoneInfo tz) {
             DateTime dt = TimeZoneInfo.ConvertTimeFromUtc(_dateTime, tz);
-            int week = new System.Globalization.GregorianCalendar().GetWeekOfYear(dt, WeekInfo.ISO8601.CalendarWeekRule, WeekInfo.ISO8601.FirstDayOfWeek);
+            int week = System.Globalization.ISOWeek.GetWeekOfYear(dt);
             int year = dt.Year;
             // Calculate the week year
             if (week == 1 && dt.Month == Month.December.Number) {
@@ -147,8 +147,7 @@ namespace Valnovo.ESales.Connector.Time {
         /// </summary>
         /// <returns>A <see cref="DateTime"/></returns>
         public DateTime ToDateTime() {
-            // Returns local time, not UTC; durations from TimeInterval are measured between such
-            // local values.
+            // Returns local time, not UTC; TimeInterval measures durations in UTC instead.
             return this._dateTime.ToLocalTime();
         }
 

@@ -55,12 +55,11 @@ namespace Valnovo.ESales.Connector.Time
         }
 
         /// <summary>
-        /// Week is left out of this list, so ForSymbol("W") throws even though Week exists. Each
-        /// call builds a new list, so callers may change it freely.
+        /// Each call builds a new list, so callers may change it freely.
         /// </summary>
         public static List<Unit> All
         {
-            get { return new List<Unit>() {Second, Minute, Hour, Day, Month, Year}; }
+            get { return new List<Unit>() {Second, Minute, Hour, Day, Week, Month, Year}; }
         }
 
         /// <summary>
@@ -176,12 +175,13 @@ namespace Valnovo.ESales.Connector.Time
         }
 
         /// <summary>
-        /// This is always one unit past the floor, even when dt is already on a boundary. For Day,
-        /// 2014-03-05 00:00 gives 2014-03-06, not the same instant.
+        /// A time already on a boundary is its own ceiling. For Day, 2014-03-05 00:00 gives the
+        /// same instant and 2014-03-05 00:01 gives 2014-03-06.
         /// </summary>
         public DateTime Ceil(DateTime dt)
         {
-            return Add(Floor(dt), 1);
+            DateTime floor = Floor(dt);
+            return floor == dt ? floor : Add(floor, 1);
         }
 
         /// <summary>

@@ -22,24 +22,24 @@ namespace Valnovo.ESales.Connector.Time
         private static readonly string SEP_PTN = "(-?)";
 
         /// <summary>
-        /// Accepts "2014", "2014W05", "2014-W05" or "2014-W05-3". The pattern ends with $ but has
-        /// no ^, so it can match the end of a longer input.
+        /// Accepts "2014", "2014W05", "2014-W05" or "2014-W05-3". The pattern is anchored at
+        /// both ends, so it never matches the end of a longer input.
         /// </summary>
         private static readonly Regex ABSOLUTE_PATTERN =
-          new Regex(YEAR_PTN + "(" + SEP_PTN + WEEK_PTN + "(" + SEP_PTN + DAY_PTN + ")?)?$");
+          new Regex("^" + YEAR_PTN + "(" + SEP_PTN + WEEK_PTN + "(" + SEP_PTN + DAY_PTN + ")?)?$");
 
         /// <summary>
         /// Used when the start date has a day. Year and week may each be left out, and in that case
         /// they come from the start.
         /// </summary>
         private static readonly Regex RELATIVE_DAY_PATTERN =
-          new Regex("((" + YEAR_PTN + SEP_PTN + ")?" + WEEK_PTN + SEP_PTN + ")?" + DAY_PTN + "$");
+          new Regex("^((" + YEAR_PTN + SEP_PTN + ")?" + WEEK_PTN + SEP_PTN + ")?" + DAY_PTN + "$");
 
         private static readonly Regex RELATIVE_WEEK_PATTERN =
-          new Regex("(" + YEAR_PTN + SEP_PTN + ")?" + WEEK_PTN + "$");
+          new Regex("^(" + YEAR_PTN + SEP_PTN + ")?" + WEEK_PTN + "$");
 
         private static readonly Regex RELATIVE_YEAR_PATTERN =
-          new Regex(YEAR_PTN + "$");
+          new Regex("^" + YEAR_PTN + "$");
 
         /// <summary>
         /// ISO numbering runs from 1 for Monday to 7 for Sunday. This is not the .NET enum order,
@@ -245,7 +245,7 @@ namespace Valnovo.ESales.Connector.Time
         TimeSpan offset;
         if (t.Offset == null)
         {
-            offset = tz.GetUtcOffset(dt);
+            offset = tz.GetUtcOffset(DateTime.SpecifyKind(dt, DateTimeKind.Unspecified));
         }
         else
         {
