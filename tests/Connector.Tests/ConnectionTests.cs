@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using HttpMethod = Valnovo.ESales.Connector.HttpMethod;
 using Stubs;
 using Valnovo.ESales.Connector;
@@ -62,6 +63,7 @@ namespace Connector.Tests
             Assert.Equal("user", uri.User);
             Assert.Equal("p@ss", uri.Password);
             Assert.Equal(new[] { new ClusterUri.Server("a", 1), new ClusterUri.Server("b", null) }, uri.Servers);
+            Assert.Equal("/path", uri.Path);
             Assert.Equal(7, uri.Timeouts.Connection);
             Assert.Equal(3000, uri.Timeouts.GetShort);
             Assert.Equal(2, uri.ConnectorSettings.MaximumAttempts);
@@ -162,12 +164,24 @@ namespace Connector.Tests
             Assert.Throws<BadRequestException>(() => balancer.Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1, 1)), null));
             Assert.Equal(1, refusing.Calls);
 
-            // Another server error does not block, so every attempt goes to the same first server.
             var failing = new FakeClient { Answer = "500 Internal Server Error" };
-            var down = new LoadBalancer(new InOrder(), ConnectorSettings.DefaultsForOnPrem(false), failing, new FakeClient { Answer = "ok" });
+            var alsoFailing = new FakeClient { Answer = "502 Bad Gateway" };
+            var down = new LoadBalancer(new InOrder(), ConnectorSettings.DefaultsForOnPrem(false), failing, alsoFailing);
             var e = Assert.Throws<ClusterUnavailableException>(() => down.Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1, 1)), null));
             Assert.IsType<BadServerException>(e.InnerException);
-            Assert.Equal(5, failing.Calls);
+            Assert.Equal((3, 2), (failing.Calls, alsoFailing.Calls));
+        }
+
+        [Fact]
+        public void AServerErrorMovesOnToTheNextServerWithoutBlocking()
+        {
+            var failing = new FakeClient { Answer = "500 Internal Server Error" };
+            var balancer = new LoadBalancer(new InOrder(), ConnectorSettings.DefaultsForOnPrem(false), failing, new FakeClient { Answer = "ok" });
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal("ok", new StreamReader(balancer.Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1, 1)), null)).ReadToEnd());
+            }
+            Assert.Equal(2, failing.Calls);
         }
 
         [Fact]
@@ -181,6 +195,18 @@ namespace Connector.Tests
                 var content = connector.Session("s1", "c1", "SE").Panel("/list").RetrieveContent(new Dictionary<string, string> { { "window_last", "1" } });
                 Assert.Equal("p1", content.ResultAsProducts().List.Single().Attributes["product_key"]);
                 Assert.Contains("POST /esales/cluster/import", connector.ServerLog(0, "requests.log"));
+            }
+        }
+
+        [Fact]
+        public void CloudConnectorFetchesTheClusterFromTheGivenPath()
+        {
+            using (var cluster = ClusterStandIn.Start())
+            {
+                string url = "user:secret@localhost:" + cluster.HttpsPort + "/accounts/user/cluster/https";
+                Assert.Contains("servers: localhost:", CloudConnector.GetOrCreate(url + "?ignore_certificates=true").Status());
+                Assert.Contains("servers: localhost:", CloudConnector.GetOrCreate(url).Status());
+                Assert.Equal(2, Regex.Matches(StandIn.Get(cluster, "/esales/cluster/log?index=0&name=requests.log"), "GET /accounts/user/cluster/https").Count);
             }
         }
 

@@ -185,10 +185,17 @@ namespace Connector.Tests
         [Theory]
         [InlineData("localhost")]
         [InlineData("localhost:port")]
-        [InlineData("localhost:65535")]
+        [InlineData("localhost:65536")]
+        [InlineData("localhost:0")]
         public void DefineClusterRefusesAnInvalidClusterString(string cluster)
         {
             Assert.Throws<ArgumentException>(() => OnPremConnector.DefineCluster(cluster));
+        }
+
+        [Fact]
+        public void DefineClusterAcceptsTheHighestPort()
+        {
+            Assert.IsNotType<ArgumentException>(Record.Exception(() => OnPremConnector.DefineCluster("localhost:65535")));
         }
     }
 }

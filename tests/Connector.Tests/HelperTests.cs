@@ -54,6 +54,19 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void FacetsAreEqualByContent()
+        {
+            var built = new Facets("color", "red", "blue").AddRange("price", "1", "2");
+            var parsed = Facets.Parse("price:[1,2],color:blue|red");
+            Assert.Equal(built, parsed);
+            Assert.Equal(built.GetHashCode(), parsed.GetHashCode());
+            Assert.Equal(Facets.Parse("a:x"), Facets.Parse("a:x"));
+            Assert.NotEqual(Facets.Parse("a:x"), Facets.Parse("a:y"));
+            Assert.NotEqual(Facets.Parse("a:x"), Facets.Parse("b:x"));
+            Assert.NotEqual(Facets.Parse("p:[1,2]"), Facets.Parse("p:[1,3]"));
+        }
+
+        [Fact]
         public void SigningHashesTheUserAndSignsWithTheKey()
         {
             var authentication = new CustomerKeyAuthentication("secret", "user@example.com");

@@ -154,6 +154,15 @@ namespace Connector.Tests
             _reporter.ProductTopSellers(null, null, 1, 10).ExportToExcel(file);
             var lines = File.ReadAllLines(file.FullName);
             Assert.Contains(lines, l => l.StartsWith("1;p1;") && l.Contains(";2;"));
+
+            var keys = new List<string> { "a1" };
+            _reporter.AdOrderValue(keys, TimelineType.DayInWeek).ExportToExcel(file);
+            Assert.StartsWith("7;", File.ReadAllLines(file.FullName).Last(l => l.Length > 0));
+            var conversion = _reporter.AdConversion(keys, Duration.Parse("PT1H"));
+            conversion.ExportToExcel(file);
+            string format = "yyyy-MM-dd HH:mm";
+            Assert.Contains("Time interval;" + conversion.TimeInterval.Start(TimeZoneInfo.Local).ToDateTime().ToString(format) + ";"
+                + conversion.TimeInterval.End(TimeZoneInfo.Local).ToDateTime().ToString(format), File.ReadAllLines(file.FullName));
         }
 
         [Fact]

@@ -38,6 +38,8 @@ namespace Connector.Tests
             var panel = _connector.Session("s1", "c1", "SE").Panel("/search/list");
             var content = panel.RetrieveContent(new Dictionary<string, string> { { "window_first", "2" }, { "window_last", "3" } });
             Assert.Equal("/search/list", content.Path.ToString());
+            Assert.Equal(new[] { "/search", "/" }, content.Path.Ancestors().Select(p => p.ToString()));
+            Assert.Equal(new[] { "/" }, content.Path.Parent().Ancestors().Select(p => p.ToString()));
             Assert.NotNull(content.Ticket);
             var products = content.ResultAsProducts().List;
             Assert.Equal(new[] { "p2", "p3" }, products.Select(p => p.Attributes["product_key"]));

@@ -89,6 +89,8 @@ namespace Connector.Tests
             Assert.Equal("a/b", path.Parent.ToString());
             Assert.True(path.StartsWith(Path.Parse("a/b")));
             Assert.True(path.EndsWith(Path.Parse("c")));
+            Assert.Equal("b/c", path.Suffix(2).ToString());
+            Assert.Equal("c", path.Suffix(1).ToString());
             Assert.True(Path.Parse("a/b").CompareTo(path) < 0);
         }
     }

@@ -98,9 +98,9 @@ namespace Valnovo.ESales.Connector
 
         private static string ParsePath(ref string rest)
         {
-            // Everything before '?' is the path; the text after it is left in "rest" for
-            // ParseQuery.
-            return string.IsNullOrEmpty(rest) ? null : UrlDecode(ToPairRight(rest, out rest, "?"));
+            // Everything before '?' is the path, with its leading '/'; the text after it is left in
+            // "rest" for ParseQuery.
+            return string.IsNullOrEmpty(rest) ? null : UrlDecode(ToPairLeft(rest, out rest, "?"));
         }
 
         private static Dictionary<string, string> ParseQuery(string rest)
@@ -153,9 +153,11 @@ namespace Valnovo.ESales.Connector
 
         private static IEnumerable<Server> ParseServers(ref string rest, ref string user, ref string password)
         {
-            // The server list ends at the first '/' or '?'. Empty entries from stray ';' are
-            // removed.
-            var hostsAndPorts = ToPairLeft(rest, out rest, "/", "?").Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+            // The server list ends at the first '/' or '?', which stays in "rest" for ParsePath.
+            // Empty entries from stray ';' are removed.
+            int end = rest.IndexOfAny(new[] { '/', '?' });
+            var hostsAndPorts = (end < 0 ? rest : rest.Substring(0, end)).Trim().Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+            rest = end < 0 ? null : rest.Substring(end);
             var pairs = hostsAndPorts.Select(s => ToPair(s, ":")).ToArray();
             var serverPairs = CheckForUserInfoAsServer(pairs, ref user, ref password);
             return ToServers(serverPairs).ToArray();

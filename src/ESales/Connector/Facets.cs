@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Valnovo.ESales.Connector {
     /// <summary>
@@ -230,7 +231,7 @@ namespace Valnovo.ESales.Connector {
             }
 
             public override int GetHashCode() {
-                return facets.GetHashCode();
+                return facets.Aggregate(17, (hash, pair) => (hash * 31 + pair.Key.GetHashCode()) ^ pair.Value.GetHashCode());
             }
 
             public override bool Equals(object obj) {
@@ -244,7 +245,7 @@ namespace Valnovo.ESales.Connector {
                     return false;
                 }
                 var other = (FacetCollection) obj;
-                return facets.Equals(other.facets);
+                return facets.Keys.SequenceEqual(other.facets.Keys) && facets.Values.SequenceEqual(other.facets.Values);
             }
         }
     }

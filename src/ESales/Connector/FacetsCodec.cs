@@ -260,11 +260,11 @@ namespace Valnovo.ESales.Connector {
                 if(that == null) {
                     return false;
                 }
-                return list.Equals(that.list);
+                return list.Keys.SequenceEqual(that.list.Keys);
             }
 
             public override int GetHashCode() {
-                return list.GetHashCode();
+                return list.Keys.Aggregate(17, (hash, value) => hash * 31 + value.GetHashCode());
             }
 
             public int Count { get { return list.Count; } }
@@ -300,6 +300,15 @@ namespace Valnovo.ESales.Connector {
             }
 
             private Range() {
+            }
+
+            public override bool Equals(object o) {
+                var that = o as Range;
+                return that != null && Min == that.Min && Max == that.Max;
+            }
+
+            public override int GetHashCode() {
+                return (Min ?? "").GetHashCode() * 31 + (Max ?? "").GetHashCode();
             }
 
             public void AppendValueListTo(StringBuilder a) {

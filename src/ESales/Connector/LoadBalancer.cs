@@ -137,13 +137,14 @@ internal class LoadBalancer {
             _clients = clients.ToArray();
         }
 
-        /** Get the first available (not blocked) client. Or, if all clients are blocked, get the next in sequence. */
+        /** Get the next available (not blocked) client after the last one chosen. Or, if all clients are blocked, get the next in sequence. */
         public IEnumerable<BlockableClient> Next(int count) {
             var index = -1;
             for (var i = 0; i < count; ++i) {
-                // The first unblocked client in permutation order is chosen, so the same healthy
-                // client can be yielded on every attempt.
-                var available = _clients.Select((candidate, position) => new {index = position, client = candidate}).FirstOrDefault(pc => !pc.client.IsBlocked());
+                // The first unblocked client after the last chosen one in permutation order is
+                // chosen, wrapping round, so each further attempt moves on to the next client.
+                var available = _clients.Select((candidate, position) => new {index = position, client = candidate})
+                    .OrderBy(pc => (pc.index - index - 1 + _clients.Length) % _clients.Length).FirstOrDefault(pc => !pc.client.IsBlocked());
                 BlockableClient client;
                 if (available != null) {
                     index = available.index;

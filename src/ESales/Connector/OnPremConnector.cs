@@ -197,8 +197,8 @@ public class OnPremConnector : Connector {
             throw new ArgumentException("Invalid cluster string");
         }
         int port;
-        // Accepted ports are 1 to 65534.
-        if (!int.TryParse(hostAndPort[1], out port) || port < 1 || port >= 65535) {
+        // Accepted ports are 1 to 65535.
+        if (!int.TryParse(hostAndPort[1], out port) || port < 1 || port > 65535) {
             throw new ArgumentException("Invalid cluster string");
         }
 
@@ -225,7 +225,7 @@ public class OnPremConnector : Connector {
         }
         map.SafeAdd("role", role);
         map.SafeAdd("panels", panelXml);
-        // The panel name is appended to the path and also sent as the panels argument.
+        // The panel name is appended to the path and the panel XML is sent as the panels argument.
         return _onpremCluster.GetSlowAsString("/esales/test/panels" + panel, map);
     }
 }

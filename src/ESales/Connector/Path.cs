@@ -90,8 +90,10 @@ namespace Valnovo.ESales.Connector {
         current = current.Parent();
         ancestors.Add(current);
       }
-      // Root is added a second time here when the loop has already reached it through Parent.
-      ancestors.Add(Root);
+      // Root ends the list once; it is added here when the loop has not reached it through Parent.
+      if (!ancestors.Contains(Root)) {
+        ancestors.Add(Root);
+      }
       return ancestors;
     }
 

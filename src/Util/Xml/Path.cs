@@ -81,12 +81,12 @@ namespace Valnovo.Util.Xml
         }
 
         /// <summary>
-        /// Rebuilds this path as a fresh chain; the length argument does not limit how many
-        /// elements are kept.
+        /// Rebuilds the last elements of this path as a fresh chain of at most the given length; for
+        /// "a/b/c", Suffix(2) is "b/c".
         /// </summary>
         public Path Suffix(int length)
         {
-            if (Length > 1)
+            if (length > 1 && Length > 1)
             {
                 return new Path(_parent.Suffix(length - 1), _elem);
             }

@@ -322,9 +322,7 @@ namespace Valnovo.ESales.Connector.Report
             ExcelWriter writer = new ExcelWriter(f);
             writer.Cell("Conversion Rate for Ads").NextRow();
             writer.Cell("Resolution").Cell(_resolution).NextRow();
-            // The end cell is written as the raw time point, not formatted with DateTimeFormat
-            // like the start.
-            writer.Cell("Time interval").Cell(TimeInterval.Start(TimeZoneInfo.Local).ToDateTime().ToString(DateTimeFormat)).Cell(TimeInterval.End(TimeZoneInfo.Local)).NextRow();
+            writer.Cell("Time interval").Cell(TimeInterval.Start(TimeZoneInfo.Local).ToDateTime().ToString(DateTimeFormat)).Cell(TimeInterval.End(TimeZoneInfo.Local).ToDateTime().ToString(DateTimeFormat)).NextRow();
             foreach (Section section in Sections)
             {
                 writer.NextRow();

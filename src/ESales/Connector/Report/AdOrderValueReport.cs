@@ -149,7 +149,7 @@ namespace Valnovo.ESales.Connector.Report
                     // the text "NaN".
                     string aovStr = Double.IsNaN(aov) ? "" : aov.ToString(doubleFormat);
                     
-                    string time = section.ToString();
+                    string time = section.Aovs[i].ToString();
                     if (time.Length == 0)
                     {
                         // When a slot has no start time, its 1-based position is used as the
