@@ -35,7 +35,8 @@ namespace Valnovo.ESales.Connector
             IEnumerable<Server> servers = ParseServers(ref rest, ref user, ref password);
             string path = ParsePath(ref rest);
             Dictionary<string, string> parameters = ParseQuery(rest);
-            return new ClusterUri(user, password, servers, string.IsNullOrEmpty(path) ? null : path, defaultSettings.UpdateStrict(parameters));
+            // A bare "/" after the servers names no path, so the default path applies.
+            return new ClusterUri(user, password, servers, string.IsNullOrEmpty(path) || path == "/" ? null : path, defaultSettings.UpdateStrict(parameters));
         }
 
         public string User { get; private set; }
