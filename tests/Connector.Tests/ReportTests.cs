@@ -160,9 +160,8 @@ namespace Connector.Tests
             Assert.StartsWith("7;", File.ReadAllLines(file.FullName).Last(l => l.Length > 0));
             var conversion = _reporter.AdConversion(keys, Duration.Parse("PT1H"));
             conversion.ExportToExcel(file);
-            string format = "yyyy-MM-dd HH:mm";
-            Assert.Contains("Time interval;" + conversion.TimeInterval.Start(TimeZoneInfo.Local).ToDateTime().ToString(format) + ";"
-                + conversion.TimeInterval.End(TimeZoneInfo.Local).ToDateTime().ToString(format), File.ReadAllLines(file.FullName));
+            Assert.Contains("Time interval;" + conversion.TimeInterval.Start(TimeZoneInfo.Local).ToDateTime().ToString(Report.DateTimeFormat) + ";"
+                + conversion.TimeInterval.End(TimeZoneInfo.Local).ToDateTime().ToString(Report.DateTimeFormat), File.ReadAllLines(file.FullName));
         }
 
         [Fact]

@@ -212,8 +212,7 @@ namespace Valnovo.ESales.Connector.Time {
             if (_duration == null) {
                 // A stored duration is returned as given, e.g. P1M stays one month; otherwise it
                 // is measured in UTC between the converted limits.
-                DateTime start = Start(tz).ToDateTime().ToUniversalTime();
-                return Valnovo.ESales.Connector.Time.Duration.FromTimeSpan(End(tz).ToDateTime().ToUniversalTime().Subtract(start));
+                return Valnovo.ESales.Connector.Time.Duration.FromTimeSpan(ToTimeSpan(tz));
             }
             return _duration;
         }
