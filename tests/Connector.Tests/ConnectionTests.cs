@@ -64,6 +64,7 @@ namespace Connector.Tests
             Assert.Equal("p@ss", uri.Password);
             Assert.Equal(new[] { new ClusterUri.Server("a", 1), new ClusterUri.Server("b", null) }, uri.Servers);
             Assert.Equal("/path", uri.Path);
+            Assert.Equal("/path", ClusterUri.Parse("user:secret@a:1/path", ConnectorSettings.DefaultsForCloud(false)).Path);
             Assert.Equal(7, uri.Timeouts.Connection);
             Assert.Equal(3000, uri.Timeouts.GetShort);
             Assert.Equal(2, uri.ConnectorSettings.MaximumAttempts);
@@ -205,8 +206,9 @@ namespace Connector.Tests
             {
                 string url = "user:secret@localhost:" + cluster.HttpsPort + "/accounts/user/cluster/https";
                 Assert.Contains("servers: localhost:", CloudConnector.GetOrCreate(url + "?ignore_certificates=true").Status());
-                Assert.Contains("servers: localhost:", CloudConnector.GetOrCreate(url).Status());
-                Assert.Equal(2, Regex.Matches(StandIn.Get(cluster, "/esales/cluster/log?index=0&name=requests.log"), "GET /accounts/user/cluster/https").Count);
+                // Another connector to the same server does not trust its self-signed certificate.
+                Assert.Throws<FetchClusterException>(() => CloudConnector.GetOrCreate(url).Status());
+                Assert.Equal(1, Regex.Matches(StandIn.Get(cluster, "/esales/cluster/log?index=0&name=requests.log"), "GET /accounts/user/cluster/https").Count);
             }
         }
 

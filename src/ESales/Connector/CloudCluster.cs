@@ -9,7 +9,7 @@ using Valnovo.Util.Http;
 namespace Valnovo.ESales.Connector {
     internal class CloudCluster : Cluster {
 
-        internal delegate IHttpClient HttpsClientFactory(string host, int port, string user, string password);
+        internal delegate IHttpClient HttpsClientFactory(string host, int port, string user, string password, bool ignoreCertificates);
 
         private readonly HttpsClientFactory _httpClientFactory;
         private readonly string _path;
@@ -35,10 +35,6 @@ namespace Valnovo.ESales.Connector {
                 _configurationClients = new[]{"cirrus.cloud.example", "stratus.cloud.example", "cumulus.cloud.example"}.Select(s =>
                     CreateClient(s, DefaultPort, ClusterUri.User, ClusterUri.Password));
             }
-            if (ClusterUri.IgnoreCertificates)
-            {
-                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-            }
         }
 
         protected override RawClusterConfiguration GetCluster() {
@@ -58,7 +54,7 @@ namespace Valnovo.ESales.Connector {
         }
 
         private IHttpClient CreateClient(string host, int port, string user, string password) {
-            return _httpClientFactory(host, port, user, password);
+            return _httpClientFactory(host, port, user, password, ClusterUri.IgnoreCertificates);
         }
 
     }

@@ -7,7 +7,7 @@ namespace Valnovo.ESales.Connector {
     public class CloudConnector : Connector {
 
         private static readonly Dictionary<ConnectorKey, CloudConnector> Connectors = new Dictionary<ConnectorKey, CloudConnector>();
-        private static readonly CloudCluster.HttpsClientFactory HttpsClientFactory = (host, port, user, password) => new HttpsClient(host, port, user, password);
+        private static readonly CloudCluster.HttpsClientFactory HttpsClientFactory = (host, port, user, password, ignoreCertificates) => new HttpsClient(host, port, user, password, ignoreCertificates);
 
         private readonly CloudCluster _cloudCluster;
 

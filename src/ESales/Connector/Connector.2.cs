@@ -423,10 +423,12 @@ internal class HttpsClient : IHttpClient {
   private readonly string _host;
   private readonly int _port;
   private readonly string _authorization;
+  private readonly bool _ignoreCertificates;
 
-  public HttpsClient(string host, int port, string user, string password) {
+  public HttpsClient(string host, int port, string user, string password, bool ignoreCertificates) {
     _host = host;
     _port = port;
+    _ignoreCertificates = ignoreCertificates;
     // Base64 encode the credentials
     _authorization = "Basic " + Convert.ToBase64String(new UTF8Encoding(false).GetBytes(string.Format("{0}:{1}", user, password)));
   }
@@ -479,6 +481,10 @@ internal class HttpsClient : IHttpClient {
     var request = (System.Net.HttpWebRequest) System.Net.WebRequest.Create(requestString);
     // Clearing the proxy means requests never go through the system proxy.
     request.Proxy = null;
+    // Only this cluster's requests skip the certificate check, never other connections of the process.
+    if (_ignoreCertificates) {
+      request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+    }
     request.Headers.Add("Authorization", _authorization);
 
     if (customHeaders != null) {
