@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using HttpMethod = Valnovo.ESales.Connector.HttpMethod;
 using Stubs;
 using Valnovo.ESales.Connector;
@@ -185,6 +189,49 @@ namespace Connector.Tests
             Assert.Equal(2, failing.Calls);
         }
 
+        /// <summary>Answers one request with a chunked body and keeps the connection open until the client closes it.</summary>
+        static Task<string> ChunkedServer(TcpListener listener)
+        {
+            return Task.Run(() =>
+            {
+                using (var socket = listener.AcceptSocket())
+                {
+                    var request = new StringBuilder();
+                    var buffer = new byte[4096];
+                    while (!request.ToString().EndsWith("\r\n\r\n"))
+                    {
+                        request.Append(Encoding.ASCII.GetString(buffer, 0, socket.Receive(buffer)));
+                    }
+                    socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n6\r\nhello \r\n5;x=1\r\nworld\r\n0\r\n\r\n"));
+                    while (socket.Receive(buffer) > 0) { }
+                    return request.ToString();
+                }
+            });
+        }
+
+        [Fact]
+        public void OnPremClientReadsAChunkedAnswerAndNamesTheHost()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var server = ChunkedServer(listener);
+            var response = new Valnovo.ESales.Connector.HttpClient("localhost", port).Send(RequestBuilder.Create(HttpMethod.Get, "/x", new RequestTimeout(1000, 1000)).Build());
+            using (var reader = new StreamReader(response.Stream))
+            {
+                Assert.Equal("hello world", reader.ReadToEnd());
+            }
+            Assert.Contains("Host: localhost:" + port + "\r\n", server.Result);
+            listener.Stop();
+        }
+
+        [Fact]
+        public void AnswerHeadersEndAtTheBlankLineAfterAStrayCarriageReturn()
+        {
+            var headers = new TerminatedInputStream(StandIn.Text("X: a\r\r\n\r\nbody"), new byte[] { 13, 10, 13, 10 });
+            Assert.Equal("X: a\r\r\n\r\n", new StreamReader(headers).ReadToEnd());
+        }
+
         [Fact]
         public void CloudConnectorSendsBasicCredentialsOverHttpsAndGzipsImports()
         {
@@ -208,7 +255,7 @@ namespace Connector.Tests
                 Assert.Contains("servers: localhost:", CloudConnector.GetOrCreate(url + "?ignore_certificates=true").Status());
                 // Another connector to the same server does not trust its self-signed certificate.
                 Assert.Throws<FetchClusterException>(() => CloudConnector.GetOrCreate(url).Status());
-                Assert.Equal(1, Regex.Matches(StandIn.Get(cluster, "/esales/cluster/log?index=0&name=requests.log"), "GET /accounts/user/cluster/https").Count);
+                Assert.Single(Regex.Matches(StandIn.Get(cluster, "/esales/cluster/log?index=0&name=requests.log"), "GET /accounts/user/cluster/https"));
             }
         }
 

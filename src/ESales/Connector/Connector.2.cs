@@ -172,9 +172,9 @@ internal class HttpClient : IHttpClient {
 
     writer.Quote(HttpVersion + Crlf);
 
-    // The Host header carries the resolved IPv4 address, not the host name given to the
-    // constructor. The port is added only when it differs from 80.
-    writer.Quote("Host: " + _ipEndPoint.Address);
+    // The Host header carries the host name given to the constructor, so that a server hosting
+    // several sites by name answers for this one. The port is added only when it differs from 80.
+    writer.Quote("Host: " + _host);
     if (_ipEndPoint.Port != 80) {
       writer.Quote(":" + _ipEndPoint.Port);
     }
@@ -330,6 +330,7 @@ internal class HttpClient : IHttpClient {
     var contentLength = -1;
     string location = null;
     var gzip = false;
+    var chunked = false;
 
     while (true) {
       var line = r.ReadLine();
@@ -360,15 +361,20 @@ internal class HttpClient : IHttpClient {
           gzip = true;
         }
       }
+
+      if (!chunked && TryMatchHeader(line, "Transfer-Encoding", out value)) {
+        chunked = value.Contains("chunked");
+      }
     }
-    return new HeaderScanResult(contentLength, location, gzip);
+    return new HeaderScanResult(contentLength, location, gzip, chunked);
   }
 
   internal class HeaderScanResult {
-    public HeaderScanResult(int contentLength, string loc, bool gzipEncoding) {
+    public HeaderScanResult(int contentLength, string loc, bool gzipEncoding, bool chunked) {
       ContentLength = contentLength;
       Location = loc;
       GzipEncoding = gzipEncoding;
+      Chunked = chunked;
     }
 
     public int ContentLength { get; }
@@ -376,6 +382,8 @@ internal class HttpClient : IHttpClient {
     public string Location { get; }
 
     public bool GzipEncoding { get; }
+
+    public bool Chunked { get; }
   }
 
   internal static bool TryMatchHeader(string s, string headerName, out string headerValue) {
@@ -392,9 +400,11 @@ internal class HttpClient : IHttpClient {
   }
 
   private static System.IO.Stream ResultStream(System.IO.Stream socketStream, HeaderScanResult headers) {
-    // A value of -1 means no Content-Length was seen, and the body then runs until the connection
-    // closes.
-    if (headers.ContentLength >= 0) {
+    // A chunked body ends with its last chunk. Otherwise a value of -1 means no Content-Length was
+    // seen, and the body then runs until the connection closes.
+    if (headers.Chunked) {
+      socketStream = new Valnovo.Util.Http.ChunkedTransferCodingInputStream(socketStream);
+    } else if (headers.ContentLength >= 0) {
       socketStream = new Valnovo.Util.Http.LimitedInputStream(socketStream, headers.ContentLength);
     }
 

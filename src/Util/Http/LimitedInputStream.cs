@@ -10,7 +10,7 @@ namespace Valnovo.Util.Http
     internal class LimitedInputStream : Stream
     {
         private readonly Stream _input;
-        private long _remaining;
+        protected long _remaining;
 
         public LimitedInputStream(Stream input, long length)
         {

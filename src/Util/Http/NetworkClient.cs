@@ -24,6 +24,9 @@ namespace Valnovo.Util.Http
         private static readonly Regex StatusLinePattern = new Regex("HTTP/\\d+\\.\\d+" + Spc + "(\\d\\d\\d" + Spc + ".*)");
         private static readonly Regex LocationPattern = new Regex("Location[ \t]*:[ \t]*([^ \t]+)[ \t]*");
         private static readonly Regex ContentLengthPattern = new Regex("Content-Length[ \t]*:[ \t]*(\\d+)[ \t]*");
+        private static readonly Regex ChunkedPattern = new Regex("Transfer-Encoding[ \t]*:.*chunked", RegexOptions.IgnoreCase);
+        /// <summary>The content length that stands for a chunked body.</summary>
+        private const int Chunked = -2;
 
         private const string HttpVersion = " HTTP/1.1";
         private const string CRLF = "\r\n";
@@ -33,6 +36,8 @@ namespace Valnovo.Util.Http
 
         public IPEndPoint IpEndPoint { get; private set; }
 
+        private readonly string _host;
+
         protected enum HttpMethod
         {
             Get = 0,
@@ -41,6 +46,7 @@ namespace Valnovo.Util.Http
 
         internal NetworkClient(string host, int port)
         {
+            _host = host;
             // Only the first IPv4 address of the host is used; IPv6 addresses are skipped.
             foreach (var addr in Dns.GetHostAddresses(host))
                 if (addr.AddressFamily == AddressFamily.InterNetwork)
@@ -145,7 +151,8 @@ namespace Valnovo.Util.Http
             {
                 socket = OpenSocket(timeout);
                 Stream stream = new BufferedStream(SocketStream(socket));
-                SendRequest(HttpMethod.Post, path, args, body == null, stream, false);
+                body = Buffered(body);
+                SendRequest(HttpMethod.Post, path, args, body == null, stream, false, body == null ? 0 : body.Length);
                 SendBody(body, stream,false);
                 // Here the response is read through the same BufferedStream that carried the
                 // request.
@@ -178,10 +185,17 @@ namespace Valnovo.Util.Http
                 socket = OpenSocket(timeout);
                 var socketStream = SocketStream(socket);
                 Stream stream = new BufferedStream(socketStream);
-                SendRequest(HttpMethod.Post, path, args, body == null, stream, false);
-                SendBody(body, stream);
+                // The body is encoded first, so that its length is known for the Content-Length
+                // header.
+                var encoded = new MemoryStream();
+                SendBody(body, encoded);
+                encoded.Position = 0;
+                SendRequest(HttpMethod.Post, path, args, body == null, stream, false, encoded.Length);
+                SendBody(encoded, stream, false);
                 // The response is read to the end even though its content is not used.
                 ExhaustBody(ProcessResponse(socketStream));
+                socket.Close();
+                socket = null;
             }
             catch
             {
@@ -215,7 +229,9 @@ namespace Valnovo.Util.Http
                 socket = OpenSocket(timeout);
                 var socketStream = SocketStream(socket);
                 Stream stream = new BufferedStream(socketStream);
-                SendRequest(HttpMethod.Post, path, args, body == null, stream, chunked);
+                if (!chunked)
+                    body = Buffered(body);
+                SendRequest(HttpMethod.Post, path, args, body == null, stream, chunked, chunked || body == null ? 0 : body.Length);
                 SendBody(body, stream, chunked);
                 ExhaustBody(ProcessResponse(socketStream));
                 // Setting socket to null after a successful close keeps the catch block from
@@ -238,7 +254,7 @@ namespace Valnovo.Util.Http
         }
 
         private void SendRequest(HttpMethod method, string path, Dictionary<string, string> args, bool emptyBody, Stream output,
-                                 bool chunked)
+                                 bool chunked, long contentLength = 0)
         {
             var escapingWriter = new EscapingWriter(output);
             switch (method)
@@ -266,7 +282,7 @@ namespace Valnovo.Util.Http
                 escapingWriter.Write(p.Value);
             }
             escapingWriter.Quote(HttpVersion + CRLF);
-            escapingWriter.Quote("Host: " + IpEndPoint.Address);
+            escapingWriter.Quote("Host: " + _host);
             if (IpEndPoint.Port != 80)
                 escapingWriter.Quote(":" + IpEndPoint.Port);
             escapingWriter.Quote(CRLF);
@@ -282,7 +298,7 @@ namespace Valnovo.Util.Http
             if (HttpMethod.Post == method)
             {
                 // An empty body takes precedence over chunked. A POST with a body that is not
-                // chunked gets neither header.
+                // chunked gets its length.
                 if (emptyBody)
                 {
                     escapingWriter.Quote("Content-Length: 0");
@@ -291,6 +307,11 @@ namespace Valnovo.Util.Http
                 else if (chunked)
                 {
                     escapingWriter.Quote("Transfer-Encoding: chunked");
+                    escapingWriter.Quote(CRLF);
+                }
+                else
+                {
+                    escapingWriter.Quote("Content-Length: " + contentLength);
                     escapingWriter.Quote(CRLF);
                 }
             }
@@ -304,13 +325,28 @@ namespace Valnovo.Util.Http
         {
             if (body == null)
                 return;
-            // Character bodies are encoded as UTF-8 and sent without chunking.
-            TextWriter writer = new StreamWriter(stream, Encoding.GetEncoding(ServerCharset));
+            // Character bodies are encoded as UTF-8, with no byte order mark, and sent without
+            // chunking.
+            TextWriter writer = new StreamWriter(stream, new UTF8Encoding(false));
             var buffer = new char[1024];
             int count;
             while ((count = body.Read(buffer, 0, buffer.Length)) > 0)
                 writer.Write(buffer, 0, count);
             writer.Flush();
+        }
+
+        /// <summary>
+        /// Reads a body that is not sent chunked into memory, so that its length is known for the
+        /// Content-Length header.
+        /// </summary>
+        private static Stream Buffered(Stream body)
+        {
+            if (body == null)
+                return null;
+            var buffer = new MemoryStream();
+            SendBody(body, buffer, false);
+            buffer.Position = 0;
+            return buffer;
         }
 
         private static void SendBody(Stream body, Stream stream, bool chunked)
@@ -348,8 +384,8 @@ namespace Valnovo.Util.Http
                 throw new ProtocolException("Invalid HTTP status line: " + line);
             }
             string status = m.Groups[1].Value;
-            // -1 means no Content-Length was seen. ResultStream then hands back the raw stream,
-            // which is read until the peer closes it.
+            // -1 means no Content-Length was seen and the body is not chunked. ResultStream then
+            // hands back the raw stream, which is read until the peer closes it.
             int contentLength = -1;
             switch (status[0])
             {
@@ -374,6 +410,8 @@ namespace Valnovo.Util.Http
                             if (m.Success)
                                 contentLength = Int32.Parse(m.Groups[1].Value);
                         }
+                        if (ChunkedPattern.IsMatch(line))
+                            contentLength = Chunked;
                     }
                     // The redirect body is drained and the stream closed before throwing, so the
                     // caller only gets the status and the location.
@@ -439,14 +477,18 @@ namespace Valnovo.Util.Http
                     if (m.Success)
                         contentLength = Int32.Parse(m.Groups[1].Value);
                 }
+                if (ChunkedPattern.IsMatch(line))
+                    contentLength = Chunked;
             }
             return contentLength;
         }
 
         private static Stream ResultStream(Stream socketStream, int contentLength)
         {
-            // A non-negative length caps reads at that many bytes. For example, 0 gives an
-            // immediately empty body.
+            // A chunked body ends with its last chunk. A non-negative length caps reads at that many
+            // bytes. For example, 0 gives an immediately empty body.
+            if (contentLength == Chunked)
+                return new ChunkedTransferCodingInputStream(socketStream);
             return contentLength < 0 ? socketStream : new LimitedInputStream(socketStream, contentLength);
         }
 

@@ -48,15 +48,15 @@ namespace Valnovo.Util.Http
                     }
                     available = t;
                 }
-                // Each byte is checked in turn; a mismatch resets the match count to zero, so a
-                // partial match is dropped rather than rechecked against the current byte.
+                // Each byte is checked in turn; a mismatch drops the partial match, and the current
+                // byte may start the terminator anew.
                 if(_termination[_matching] == b[off + read])
                 {
                     _matching++;
                 }
                 else
                 {
-                    _matching = 0;
+                    _matching = _termination[0] == b[off + read] ? 1 : 0;
                 }
 
                 read++;
