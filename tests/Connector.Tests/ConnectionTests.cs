@@ -60,6 +60,16 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void AFailedFirstConfigurationReachesTheCallerAgainWithAsyncRequests()
+        {
+            var connector = OnPremConnector.GetOrCreate("localhost:" + StandIn.ClosedPort(), true);
+            Assert.Throws<FetchClusterException>(() => connector.Status());
+            // The next update is due 25 s after a failure and ran on a pool thread, whose exception ended the process.
+            System.Threading.Thread.Sleep(26000);
+            Assert.Throws<FetchClusterException>(() => connector.Status());
+        }
+
+        [Fact]
         public void ClusterUriReadsServersUserPathAndSettings()
         {
             var uri = ClusterUri.Parse("esales://user:p%40ss@a:1;b/path?connection_timeout=7&compression_mode=gzip&maximum_attempts=2&security=x",

@@ -109,6 +109,10 @@ namespace Connector.Tests
                 Assert.False(products.MoveNext());
             }
             Assert.Equal(3, _connector.ExportProducts(null, null).Count(p => p.Attributes.Count == 2));
+
+            string indented = "<?xml version=\"1.0\"?>\n<products>\n  <product><product_key>p1</product_key></product>\n  <product><product_key>p2</product_key></product>\n</products>";
+            var connector = OnPremConnector.GetOrCreate("indented:1", (host, port) => new StandIn.AnsweringClient("indented:1", indented));
+            Assert.Equal(new[] { "p1", "p2" }, connector.ExportProducts(null, null).Select(p => p.Attributes["product_key"]));
         }
 
         [Fact]
@@ -137,6 +141,7 @@ namespace Connector.Tests
         {
             Assert.Equal(EventDataJobResult.Status.RUNNING, EventDataJobResult.Parse("{\"jid\":\"j\",\"status\":\"running\"}").GetStatus());
             Assert.Equal(EventDataJobResult.Status.UNKOWN, EventDataJobResult.Parse("{\"jid\":\"j\",\"status\":\"paused\"}").GetStatus());
+            Assert.Equal("a/b", EventDataJobResult.Parse("{\"jid\":\"a\\/b\",\"status\":\"done\"}").GetJobID());
 
             var connector = OnPremConnector.GetOrCreate("malformed-json:1", (host, port) => new StandIn.AnsweringClient("malformed-json:1", "{\"jid\":\"j\"}"));
             Assert.Throws<IOException>(() => connector.CheckCustomerDataJobStatus("j"));

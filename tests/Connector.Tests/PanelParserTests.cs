@@ -45,6 +45,16 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void EmptyElementsEndWhereTheyStand()
+        {
+            var page = Parse("<panel><panel role=\"a\"/><panel role=\"b\"><attributes/><error_message/><result format=\"count\"/>"
+                + "<attributes><after>1</after></attributes></panel></panel>");
+            Assert.Equal(new[] { "a", "b" }, page.Subpanels.Select(p => p.Path.SimpleName));
+            Assert.Equal("1", page.Subpanel("b").Attributes["after"]);
+            Assert.Null(page.Subpanel("b").Error);
+        }
+
+        [Fact]
         public void ProductsAndAds()
         {
             var products = Result("products", "<product ticket=\"t1\"><product_key>p1</product_key><title>Shoe</title><note/></product><product ticket=\"t2\"><product_key>p2</product_key></product>");

@@ -18,7 +18,7 @@ namespace Valnovo.ESales.Connector
         private static readonly TimeSpan ShortRefreshConfigurationPeriod = TimeSpan.FromSeconds(25);
         private static readonly TimeSpan RefreshConfigurationTolerance = TimeSpan.FromSeconds(10);
 
-        private static int ongoingUpdate = 0;
+        private int ongoingUpdate = 0;
 
         private DateTime _timeToRefreshConfiguration;
         private readonly object _confLock = new object();
@@ -126,7 +126,9 @@ namespace Valnovo.ESales.Connector
             if (IsConfigurationTooStale(currentTime)) {
                 UpdateStaleConfiguration(currentTime);
             } else if (Interlocked.CompareExchange(ref ongoingUpdate, 1, 0) == 0) {
-                if (this.ConnectorSettings.UseAsyncRequests) {
+                // Until a configuration is in use, a failed update must reach the caller, not a
+                // pool thread, so it runs on the caller's thread.
+                if (this.ConnectorSettings.UseAsyncRequests && !IsConfigurationNotInitialized()) {
                     ThreadPool.QueueUserWorkItem(UpdateConfiguration);
                 } else {
                     UpdateConfiguration(null);

@@ -486,8 +486,8 @@ namespace Valnovo.ESales.Connector
             for (;;)
             {
                 // If the stream ends before a final status, ReadLine returns null and this throws
-                // NullReferenceException.
-                var status = reader.ReadLine().Trim();
+                // IOException.
+                var status = (reader.ReadLine() ?? throw new IOException("Response ended before a final status")).Trim();
 
                 if (status.Equals("success"))
                 {

@@ -203,7 +203,14 @@ namespace Valnovo.ESales.Connector {
             }
 
             internal static bool ParseBoolean(string name, string value, bool strict, bool defaultValue) {
-                return "true".Equals(value, StringComparison.InvariantCultureIgnoreCase);
+                bool result;
+                if (bool.TryParse(value, out result)) {
+                    return result;
+                }
+                if (strict) {
+                    throw new IllegalArgumentException("Couldn't parse " + name + ". Expected boolean got '" + value + "'.");
+                }
+                return defaultValue;
             }
 
             private static CompressionMode ParseCompressionMode(string name, string value, bool strict, CompressionMode defaultValue)

@@ -196,12 +196,12 @@ namespace Valnovo.ESales.Connector {
 
             /// <summary>
             /// A duplicate value is ignored: SortedList throws on a repeated key and that exception
-            /// is swallowed.
+            /// is swallowed. A null value is refused.
             /// </summary>
             public void Add(string s) {
                 try {
                     list.Add(s, null);
-                } catch(ArgumentException) {
+                } catch(ArgumentException) when (s != null) {
                 }
             }
 

@@ -57,7 +57,9 @@ namespace Valnovo.ESales.Connector {
 
     static void ParsePanel(XmlReader xr, PanelContent content) {
       // The loop stops at the end tag at this depth, so nested panels and results are handled by
-      // their own calls and cannot end this panel early.
+      // their own calls and cannot end this panel early. An empty element has no end tag.
+      if (xr.IsEmptyElement)
+        return;
       int depth = xr.Depth;
       while (xr.Read()) {
         if (xr.NodeType == XmlNodeType.Element) {
@@ -104,6 +106,8 @@ namespace Valnovo.ESales.Connector {
     }
 
     static void ParseAttributes(XmlReader xr, PanelContent content) {
+      if (xr.IsEmptyElement)
+        return;
       int depth = xr.Depth;
       while (xr.Read()) {
         if (xr.NodeType == XmlNodeType.Element) {
@@ -124,8 +128,9 @@ namespace Valnovo.ESales.Connector {
       // Depth is taken before the result parses itself; whatever it leaves unread up to the result
       // end tag is skipped.
       int depth = xr.Depth;
+      bool empty = xr.IsEmptyElement;
       result.Parse(xr);
-      while (xr.Read()) {
+      while (!empty && xr.Read()) {
         if (xr.NodeType == XmlNodeType.EndElement && xr.Depth == depth)
           break;
       }
@@ -134,6 +139,8 @@ namespace Valnovo.ESales.Connector {
     }
 
     static void ParseError(XmlReader xr, PanelContent content) {
+      if (xr.IsEmptyElement)
+        return;
       int depth = xr.Depth;
       while (xr.Read()) {
         if (xr.NodeType == XmlNodeType.Element) {

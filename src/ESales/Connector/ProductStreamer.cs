@@ -55,11 +55,21 @@ namespace Valnovo.ESales.Connector
 				xmlReader = XmlReader.Create(inputStream);
 				streamToClose = inputStream;
 
-				xmlReader.Read();
-				string tag = xmlReader.Name;
-				if (tag == null || !tag.Equals("products"))
+				try
 				{
-					throw new XmlException("Expected products tag at the beginning of the document.");
+					// An XML declaration, comments and white space before the products element are skipped.
+					xmlReader.MoveToContent();
+					string tag = xmlReader.Name;
+					if (tag == null || !tag.Equals("products"))
+					{
+						throw new XmlException("Expected products tag at the beginning of the document.");
+					}
+				}
+				catch
+				{
+					// No enumerator is handed out to dispose, so the answer is closed here.
+					inputStream.Dispose();
+					throw;
 				}
 			}
 
@@ -77,7 +87,7 @@ namespace Valnovo.ESales.Connector
 
 			private void ParseNext()
 			{
-				if (xmlReader.Read() && xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "product")
+				if (xmlReader.Read() && xmlReader.MoveToContent() == XmlNodeType.Element && xmlReader.Name == "product")
 				{
 					currentProduct = Result.Products.ParseProduct(xmlReader);
 				}

@@ -47,8 +47,7 @@ namespace Valnovo.ESales.Connector
         /// <param name="variantKey">Variant key</param>
         public SKUList AddVariant(string variantKey)
         {
-            // The variant key is checked with the product rule here, not the variant rule.
-            KeyValidation.ValidateProduct(variantKey);
+            KeyValidation.ValidateVariant(variantKey);
             // An empty product part marks a variant whose product is unknown.
             innerTokens.Add(innerCodec.EncodeList("", variantKey));
             return this;

@@ -19,7 +19,7 @@ namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector
             STATUS_MAP = new Dictionary<string, Status>();
             foreach (Status status in System.Enum.GetValues(typeof(Status)).Cast<Status>())
             {
-                STATUS_MAP.Add(System.Enum.GetName(typeof(Status), status).ToLower(), status);
+                STATUS_MAP.Add(System.Enum.GetName(typeof(Status), status).ToLowerInvariant(), status);
             }
         }
 
@@ -85,7 +85,7 @@ namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector
         /// </summary>
         public static EventDataJobResult Mock(string jid, Status status)
         {
-            return new EventDataJobResult(jid, System.Enum.GetName(typeof(Status), status).ToLower());
+            return new EventDataJobResult(jid, System.Enum.GetName(typeof(Status), status).ToLowerInvariant());
         }
 
         public enum Status

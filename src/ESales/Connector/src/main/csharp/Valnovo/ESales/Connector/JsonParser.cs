@@ -43,6 +43,7 @@ namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector
                         else if (ch == 't') buf.Append('\t');
                         else if (ch == '\"') buf.Append('"');
                         else if (ch == '\\') buf.Append('\\');
+                        else if (ch == '/') buf.Append('/');
                         else if (ch == 'u')
                         {
                             Int32 utf = 0;
