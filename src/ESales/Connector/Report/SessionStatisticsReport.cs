@@ -236,13 +236,11 @@ namespace Valnovo.ESales.Connector.Report {
         /// becomes NaN.
         /// </summary>
         private static Summary ParseSummary(XmlTree summary) {
-            CheckElem(summary,  "visits", "orders");
+            CheckElem(summary,  "visits", "orders", "conversion_rate");
 
             var visits = Int64.Parse(summary.FirstChild("visits").Characters);
             var orders = Int64.Parse(summary.FirstChild("orders").Characters);
 
-            // conversion_rate is not in the CheckElem list, so its absence is not reported by the
-            // format check.
             var convRateXml = summary.FirstChild("conversion_rate");
             var bounceRateXml = summary.FirstChild("bounce_rate");
 
