@@ -89,6 +89,12 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void AnEndWithATimeNeedsAStartWithATime()
+        {
+            Assert.Throws<Valnovo.ESales.Connector.IllegalArgumentException>(() => TimeInterval.Parse("2014-03-01/2014-03-02T10:00"));
+        }
+
+        [Fact]
         public void DurationsAddAndMoveDates()
         {
             var duration = Duration.Parse("P1Y2M3W4DT5H6M7S");

@@ -77,9 +77,11 @@ namespace Valnovo.ESales.Connector.Time {
                 date = IsoDate.ParseInContext(input, start.Date);
             }
             else {
+                // With a 'T' the end carries a time, so the start must carry one too.
+                if (start.Time == null) {
+                    throw new IllegalArgumentException("Start and end date-time differs in precision.");
+                }
                 date = IsoDate.ParseInContext(input.Substring(0, tPos), start.Date);
-                // When the input has a 'T', start.Time is passed to Time.ParseInContext, which
-                // reads its fields.
                 time = Time.ParseInContext(input.Substring(tPos + 1), start.Time);
             }
             return new IsoDateTime(date, time);

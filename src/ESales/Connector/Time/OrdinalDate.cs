@@ -132,6 +132,7 @@ namespace Valnovo.ESales.Connector.Time {
                 // 66 of 2007 is 7 March.
                 DateTime date = new DateTime(_year, 1, 1); // time zone agnostic
                 date = date.AddDays(_dayOfYear.Value - 1);
+                year = date.Year;
                 month = date.Month;
                 day = date.Day;
             }

@@ -111,7 +111,7 @@ namespace Valnovo.ESales.Connector.Time {
         public Time Time(TimeZoneInfo tz) {
             DateTime dt = TimeZoneInfo.ConvertTimeFromUtc(_dateTime, tz);
             // The offset at that moment, including daylight saving, is recorded in whole minutes.
-            return new Time(dt.Hour, dt.Minute, dt.Second, (int) tz.GetUtcOffset(dt).TotalMinutes);
+            return new Time(dt.Hour, dt.Minute, dt.Second, (int) tz.GetUtcOffset(_dateTime).TotalMinutes);
         }
 
         /// <summary>
