@@ -23,7 +23,7 @@ namespace Valnovo.Util.String
                 return null;
             }
 
-            name = name.ToLower();
+            name = name.ToLowerInvariant();
             // Characters at the same index map to each other, so both strings must have equal
             // length.
             name = ReplaceChars(name, "àáäåâèéëêìíïîòóöôùúüûñç", "aaaaaeeeeiiiioooouuuunc");

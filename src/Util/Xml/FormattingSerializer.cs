@@ -76,6 +76,7 @@ namespace Valnovo.Util.Xml {
             }
             
             if (_end == -1) {
+                _printer.Flush();
                 return _builder.ToString(_start, _builder.Length - _start);
             }
             
