@@ -56,8 +56,7 @@ namespace Valnovo.Util.Xml {
         public void End(Path path) {
             _printer.WriteEndElement();
 
-            // Only closing the root flushes, so the end offset covers everything the writer
-            // buffered.
+            // Closing the root flushes, so the end offset covers everything the writer buffered.
             if (_root != null && _root.Equals(path)) {
                 _printer.Flush();
                 _end = _builder.Length;
