@@ -82,7 +82,7 @@ namespace Connector.Tests
             Assert.Equal(7, uri.Timeouts.Connection);
             Assert.Equal(3000, uri.Timeouts.GetShort);
             Assert.Equal(2, uri.ConnectorSettings.MaximumAttempts);
-            Assert.Equal(Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http.CompressionMode.Gzip, uri.CompressionMode);
+            Assert.Equal(CompressionMode.Gzip, uri.CompressionMode);
 
             var userOnly = ClusterUri.Parse("user:secret", ConnectorSettings.DefaultsForCloud(false));
             Assert.Equal("secret", userOnly.Password);

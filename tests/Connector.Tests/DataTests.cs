@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Stubs;
 using Valnovo.ESales.Connector;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector;
 using Xunit;
 
 namespace Connector.Tests

@@ -46,7 +46,7 @@ namespace Valnovo.ESales.Connector
             return PostShort(path, arguments, customHeaders, null);
         }
 
-        public System.IO.Stream PostShort(String path, IDictionary<string, string> arguments, IDictionary<string, string> customHeaders, src.main.csharp.Valnovo.Util.Http.IInputSource body)
+        public System.IO.Stream PostShort(String path, IDictionary<string, string> arguments, IDictionary<string, string> customHeaders, IInputSource body)
         {
             return _balancer.Send(RequestBuilder.Create(HttpMethod.Post, path, RequestTimeout.PostShort(Timeouts), SendExtraRequestHeader)
                                                 .Arguments(arguments)
@@ -55,7 +55,7 @@ namespace Valnovo.ESales.Connector
                                   arguments);
         }
 
-        public System.IO.Stream PostVeryLong(String path, IDictionary<string, string> arguments, src.main.csharp.Valnovo.Util.Http.IInputSource body, src.main.csharp.Valnovo.Util.Http.CompressionMode? mode = null)
+        public System.IO.Stream PostVeryLong(String path, IDictionary<string, string> arguments, IInputSource body, CompressionMode? mode = null)
         {
             return _balancer.Send(RequestBuilder.Create(HttpMethod.Post, path, RequestTimeout.PostVeryLong(Timeouts), SendExtraRequestHeader)
                                                 .Arguments(arguments)

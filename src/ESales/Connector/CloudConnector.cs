@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Valnovo.Util.Http;
-using Valnovo.ESales.Connector.main.csharp.Valnovo.ESales.Connector;
 
 namespace Valnovo.ESales.Connector {
     public class CloudConnector : Connector {

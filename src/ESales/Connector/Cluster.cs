@@ -4,7 +4,6 @@ using Valnovo.Util.Java;
 using System.Threading;
 using System.Linq;
 using Valnovo.Util.Http;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
 using System.IO;
 using System.Text;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
+using Valnovo.Util.Http;
 
 namespace Valnovo.ESales.Connector
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Reflection;
 using System.Security.Cryptography;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
+using Valnovo.Util.Http;
 
 namespace Valnovo.ESales.Connector {
 

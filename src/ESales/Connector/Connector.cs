@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Valnovo.ESales.Connector.Time;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector;
-using static Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector.JsonParser;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
+using static Valnovo.ESales.Connector.JsonParser;
+using Valnovo.Util.Http;
 using Valnovo.Util.Xml;
 
 namespace Valnovo.ESales.Connector

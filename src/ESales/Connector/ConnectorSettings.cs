@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
+using Valnovo.Util.Http;
 using Valnovo.Util.Java;
 using Timeouts = Valnovo.ESales.Connector.Timeouts;
 

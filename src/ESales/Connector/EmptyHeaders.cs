@@ -1,4 +1,4 @@
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
+using Valnovo.Util.Http;
 
 namespace Valnovo.ESales.Connector  
 {

@@ -1,4 +1,3 @@
-using Valnovo.ESales.Connector.main.csharp.Valnovo.ESales.Connector;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http;
+using Valnovo.Util.Http;
 
 namespace Valnovo.ESales.Connector
 {

@@ -1,4 +1,4 @@
-namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http
+namespace Valnovo.Util.Http
 {
 
     /// <summary>

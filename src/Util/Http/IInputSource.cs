@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http
+namespace Valnovo.Util.Http
 {
     /// <summary>
     /// Request body source. Length is -1 when unknown, and Rewind returns whether it can be sent

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector
+namespace Valnovo.ESales.Connector
 {
     /// <summary>
     /// Status of an event data upload job, read from a JSON object that has string fields jid and

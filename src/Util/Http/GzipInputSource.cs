@@ -1,7 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 
-namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.Util.Http
+namespace Valnovo.Util.Http
 {
     /// <summary>
     /// Gzip-compresses the source while sending, so the compressed length is unknown and Length

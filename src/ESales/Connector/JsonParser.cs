@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector
+namespace Valnovo.ESales.Connector
 {
     /// <summary>
     /// Small recursive JSON parser. Objects become Dictionary&lt;String,Object&gt;, arrays

@@ -1,6 +1,6 @@
 using System;
 
-namespace Valnovo.ESales.Connector.src.main.csharp.Valnovo.ESales.Connector
+namespace Valnovo.ESales.Connector
 {
 
     /// <summary>

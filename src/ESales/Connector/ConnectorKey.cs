@@ -1,6 +1,6 @@
 using System;
 
-namespace Valnovo.ESales.Connector.main.csharp.Valnovo.ESales.Connector
+namespace Valnovo.ESales.Connector
 {
     /// <summary>
     /// Key that matches connectors by URL and by async mode.
