@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Connector.Tests
 {
-    /// <summary>J1, J2: connecting to on-premise and cloud clusters.</summary>
+    /// <summary>Connecting to on-premise and cloud clusters.</summary>
     public class ConnectionTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Connector.Tests
 {
-    /// <summary>J7 to J9, J11 and J12: imports, exports, customer data jobs, cluster information and administration.</summary>
+    /// <summary>Imports, exports, customer data jobs, cluster information and administration.</summary>
     public class DataTests : IDisposable
     {
         readonly ClusterStandIn _cluster = ClusterStandIn.Start();

@@ -10,7 +10,7 @@ using F = Valnovo.ESales.Connector.FilterBuilder;
 
 namespace Connector.Tests
 {
-    /// <summary>J13 to J15, J17, J19 and J20: filters and facets, signing, CSS classes, codecs, the LRU cache and old cluster URLs.</summary>
+    /// <summary>Filters and facets, signing, CSS classes, codecs, the LRU cache and old cluster URLs.</summary>
     public class HelperTests
     {
         [Fact]

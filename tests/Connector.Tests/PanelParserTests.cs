@@ -5,7 +5,7 @@ using IllegalArgumentException = Valnovo.ESales.Connector.IllegalArgumentExcepti
 
 namespace Connector.Tests
 {
-    /// <summary>J3, reading side: panel answers and each result format.</summary>
+    /// <summary>Panel answers and each result format.</summary>
     public class PanelParserTests
     {
         static PanelContent Parse(string panel)

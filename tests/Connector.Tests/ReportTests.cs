@@ -13,7 +13,7 @@ using IllegalArgumentException = Valnovo.ESales.Connector.IllegalArgumentExcepti
 
 namespace Connector.Tests
 {
-    /// <summary>J10: reports counted from the events sent before them.</summary>
+    /// <summary>Reports counted from the events sent before them.</summary>
     public class ReportTests : IDisposable
     {
         readonly ClusterStandIn _cluster = ClusterStandIn.Start();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Connector.Tests
 {
-    /// <summary>J3 to J6: panels, dynamic pages and notifications through a session.</summary>
+    /// <summary>Panels, dynamic pages and notifications through a session.</summary>
     public class SessionTests : IDisposable
     {
         readonly ClusterStandIn _cluster = ClusterStandIn.Start();

@@ -6,7 +6,7 @@ using TimeOfDay = Valnovo.ESales.Connector.Time.Time;
 
 namespace Connector.Tests
 {
-    /// <summary>J16: ISO 8601 dates, times, durations and intervals.</summary>
+    /// <summary>ISO 8601 dates, times, durations and intervals.</summary>
     public class TimeTests
     {
         static readonly TimeZoneInfo Utc = TimeZoneInfo.Utc;

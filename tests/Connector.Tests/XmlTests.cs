@@ -9,7 +9,7 @@ using XmlWriter = Valnovo.Util.Xml.XmlWriter;
 
 namespace Connector.Tests
 {
-    /// <summary>J18: the XML helpers.</summary>
+    /// <summary>The XML helpers.</summary>
     public class XmlTests
     {
         const string Document = "<root a=\"1\"><items><item>x</item><item><![CDATA[y&z]]></item></items><name>n</name></root>";
