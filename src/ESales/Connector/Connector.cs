@@ -580,7 +580,7 @@ namespace Valnovo.ESales.Connector
         /// <returns>The latest notification as an xml string.</returns>
         public String LatestNotifications()
         {
-            return LatestNotifications((string)null);
+            return LatestNotifications(null);
         }
 
         /// <summary>

@@ -109,7 +109,7 @@ namespace Valnovo.ESales.Connector {
       return ancestor;
     }
 
-    Path Endpath(int start) {
+    Path EndPath(int start) {
       if (start == 0)
         return this;
       if (start > Length)
@@ -129,7 +129,7 @@ namespace Valnovo.ESales.Connector {
       // An absolute end path drops its leading separator before joining. For example "/x" becomes
       // "x", so "/a" plus "/x" gives "/a/x".
       if (endPath.Ancestor(1).IsRoot)
-        endPath = endPath.Endpath(1);
+        endPath = endPath.EndPath(1);
       return Parse(IsRoot ? _path + endPath : _path + Separator + endPath);
     }
 

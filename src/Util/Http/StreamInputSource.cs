@@ -6,12 +6,12 @@ namespace Valnovo.Util.Http
     /// </summary>
     public class StreamInputSource : IInputSource
     {
-        private global::Valnovo.Util.Http.CountingStream countingStream;
+        private CountingStream countingStream;
 
 
         public StreamInputSource(System.IO.Stream s)
         {
-            countingStream = new global::Valnovo.Util.Http.CountingStream(s);
+            countingStream = new CountingStream(s);
         }
 
         /// <summary>
@@ -44,10 +44,10 @@ namespace Valnovo.Util.Http
         public void SendTo(System.IO.Stream stream)
         {
             byte[] buffer = new byte[4096];
-            int lenadsf;
-            while ((lenadsf = countingStream.Read(buffer, 0, buffer.Length)) > 0)
+            int count;
+            while ((count = countingStream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                stream.Write(buffer, 0, lenadsf);
+                stream.Write(buffer, 0, count);
             }
         }
 

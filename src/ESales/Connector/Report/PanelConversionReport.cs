@@ -209,7 +209,7 @@ namespace Valnovo.ESales.Connector.Report
             [Obsolete("As of eSales 3.20, please use Section(string, string, Path, int, int, int, int, double, int, Rate, Rate, Rate) instead.", false)]
             public Section(Path path, int display, int click, int addingToCart, int payment, double revenue,
                 Rate ctr, Rate atr, Rate ptr)
-                : this(path == null ? (string)null : path.SimpleName, UnknownPanelType, path, display, click, addingToCart, payment, revenue, 0, ctr, atr, ptr)
+                : this(path == null ? null : path.SimpleName, UnknownPanelType, path, display, click, addingToCart, payment, revenue, 0, ctr, atr, ptr)
             {
 
             }
