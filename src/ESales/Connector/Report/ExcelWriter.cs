@@ -47,12 +47,10 @@ namespace Valnovo.ESales.Connector.Report
             }
             if (shouldQuote)
             {
-                var quoted = unquoted;
-
                 _stream.Write(QUOTE);
-                for (int i = 0; i < quoted.Length; i++)
+                for (int i = 0; i < unquoted.Length; i++)
                 {
-                    var c = quoted[i];
+                    var c = unquoted[i];
                     if (c == QUOTE)
                     {
                         //Quote inside quote just twice is the way to escape
